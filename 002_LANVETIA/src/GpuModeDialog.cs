@@ -3,12 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using LANVETIA.Core.Native;
-using LANVETIA.Core.Rendering;
-using LANVETIA.Core.Domain;
-using LANVETIA.Core.Composition;
-using LANVETIA.Core.Persistence;
-using LANVETIA.Core.Platform.Windows;using App.Appearance;namespace LANVETIA.App{
+using App.Appearance;namespace LANVETIA.App{
 /// <summary>
 /// Choice between friendly and full-speed GPU load. The two radio buttons share one parent, so
 /// exactly one stays checked.
@@ -61,9 +56,9 @@ actions,0,3);Controls.Add(table);AcceptButton=apply;CancelButton=cancel;
 DarkTheme.Apply(this);}}internal sealed class ImageSettingsDialog:
 DpiDialog{internal readonly ComboBox Format=new ComboBox(){DropDownStyle=
 ComboBoxStyle.DropDownList,Width=220};public string SelectedFormat{get{return
-OutputFiles.A(Format.SelectedIndex);}}public ImageSettingsDialog(string
+Cli.ResultFiles.FormatAt(Format.SelectedIndex);}}public ImageSettingsDialog(string
 current){
-// Format index order PNG, JPG, TIFF must match the index mapping used by OutputFiles.
+// Format index order PNG, JPG, TIFF must match the index mapping used by ResultFiles.
 Text=Locales.Translate("image_settings");Font=DarkTheme.UiFont();
 AutoScaleMode=
 AutoScaleMode.None;StartPosition=FormStartPosition.CenterParent;
@@ -78,7 +73,7 @@ label=new Label(){Text=Locales.Translate("image_output_format"),AutoSize=true,
 Anchor=
 AnchorStyles.Left,Margin=new Padding(0,8,20,8)};Format.Items.AddRange(new
 object[]{"PNG","JPG",Locales.Translate("image_tiff16")});Format.SelectedIndex=
-OutputFiles.a(
+Cli.ResultFiles.FormatIndex(
 current);Format.Anchor=AnchorStyles.Left;Format.Margin=new Padding(0,6,0,6);
 table.Controls.Add(label,0,0);table.Controls.Add(Format,1,0);var hint=new
 Label(){Text=Locales.Translate("image_settings_hint"),AutoSize=true,Margin=new

@@ -50,7 +50,7 @@ namespace Cli {
                 // line turns an option off even when its default is true.
                 f.LightTheme = g.Length > 0 && g[0] == "light";
                 if (g.Length > 1) f.CacheDirectory = g[1];
-                if (g.Length > 2) f.OutputFormat = ImageFormat.Normalize(g[2]);
+                if (g.Length > 2) f.OutputFormat = ResultFiles.NormalizeFormat(g[2]);
                 if (g.Length > 3) f.language = g[3].Trim() == "en" ? "en" : "zh";
                 if (g.Length > 4) f.GpuFriendly = g[4].Trim() == "friendly";
                 if (g.Length > 5) f.UseChroma = g[5].Trim() == "chroma";
@@ -69,7 +69,7 @@ namespace Cli {
         /// </summary>
         internal void SaveTo(string e) {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(e)));
-            File.WriteAllLines(e, new[]{LightTheme?"light":"dark", CacheDirectory, ImageFormat.Normalize(OutputFormat), language, GpuFriendly?"friendly":"full-speed", UseChroma ? "chroma" : "off", EdgeProfiles ? "edge-profiles" : "off"});
+            File.WriteAllLines(e, new[]{LightTheme?"light":"dark", CacheDirectory, ResultFiles.NormalizeFormat(OutputFormat), language, GpuFriendly?"friendly":"full-speed", UseChroma ? "chroma" : "off", EdgeProfiles ? "edge-profiles" : "off"});
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ settings.IsLightTheme=lines.Length>0&&lines[0]=="light";
 // Language accepts only "en" or "zh"; anything else falls back to "zh". GPU mode is friendly only
 // for the exact trimmed text "friendly".
 if(lines.Length>1)settings.CacheDirectory=lines[1];if(lines.Length>2)settings.
-OutputFormat=OutputFiles.A(lines[2]);if(lines.Length>3)settings.Language=
+OutputFormat=Cli.ResultFiles.NormalizeFormat(lines[2]);if(lines.Length>3)settings.Language=
 lines[3].Trim()=="en"?"en":"zh";if(lines.Length>4)settings.GpuFriendly=
 lines[4].Trim()=="friendly";}catch(
 IOException){}catch(UnauthorizedAccessException){}return settings;}public
@@ -38,7 +38,7 @@ void SaveDefault(){this.Save(FilePath);}internal void Save(string path){
 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
 // Values are written back normalized, so a later Load reads exactly what Save wrote.
 File.WriteAllLines(path,new string[]{IsLightTheme?"light":"dark",
-CacheDirectory,OutputFiles.A(OutputFormat),Language=="en"?"en":"zh",
+CacheDirectory,Cli.ResultFiles.NormalizeFormat(OutputFormat),Language=="en"?"en":"zh",
 GpuFriendly?"friendly":"full-speed"});}
 /// <summary>
 /// Set on this process's environment, so only this process and children started after the call see
@@ -66,7 +66,7 @@ ulong free);public static string GetFreeSpaceText(string path){string root=
 path.TrimEnd(Path.DirectorySeparatorChar);ulong available,total,free;char
 separator=Path.DirectorySeparatorChar;if(!GetDiskFreeSpaceEx(root+separator,
 out available,out total,out free))return LANVETIA.App.Locales.Translate(
-"cache_unavailable");return LANVETIA.App.Locales.TranslateFormat("cache_free",new
+"cache_unavailable");return LANVETIA.App.Locales.FormatTranslated("cache_free",new
 object[]{available/1073741824d});}
 }
 }

@@ -5,15 +5,15 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
-namespace App.Appearance
+namespace Cli
 {
     // 出力ヘルパ(フォーマット拡張子・16bitファイル名の採番・アトミック保存)
-    internal static class OutputFiles
+    internal static class ResultFiles
     {
         // 保存ダイアログの拡張子フィルタ(アプリケーション言語発)
         public static string Filter { get { return "PNG (*.png)|*.png|JPG (*.jpg;*.jpeg)|*.jpg;*.jpeg|" + LANVETIA.App.Locales.Translate("image_tiff16") + " (*.tif;*.tiff)|*.tif;*.tiff"; } }
         // 文字列からフォーマット名へ(既定 png)
-        public static string ExtensionToFormat(string extension)
+        public static string NormalizeFormat(string extension)
         {
             // Null or blank input, a leading dot and case are tolerated. Any unknown extension
             // maps to png, for example ".JPEG" gives "jpg" and "bmp" gives "png".
@@ -23,16 +23,16 @@ namespace App.Appearance
             return "png";
         }
         // フォーマット名から拡張子インデックス(0=png 1=jpg 2=tif)
-        public static int ExtensionToIndex(string extension)
+        public static int FormatIndex(string extension)
         {
             // The indices follow the order of the entries in Filter: png, jpg, tif.
-            string format = ExtensionToFormat(extension);
+            string format = NormalizeFormat(extension);
             if (format == "jpg") return 1;
             if (format == "tif") return 2;
             return 0;
         }
         // インデックスから拡張子文字列
-        public static string IndexToExtension(int index)
+        public static string FormatAt(int index)
         {
             // Any index outside 1 and 2, including negatives, gives png.
             switch (index)
@@ -43,7 +43,7 @@ namespace App.Appearance
             }
         }
         // 出力ファイル名: 16bit時は WS_F_Dmap_/WS_F_Pmax_、従来は WS_Dmap_/WS_Pmax_
-        public static string MakeCaptureName(bool sixteenBit, int mode, DateTime time)
+        public static string ResultName(bool sixteenBit, int mode, DateTime time)
         {
             // Only mode 1 gives Dmap. Every other value gives Pmax. The invariant culture keeps
             // the timestamp in Gregorian form with ASCII digits, down to seconds.
@@ -51,11 +51,11 @@ namespace App.Appearance
                 + time.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture);
         }
         // フォーマット既定拡張子付きでファイル名を決定し、同名があれば "name_2.ext" に連番
-        public static string GetUniqueFilePath(string directory, string baseName, string format = "png")
+        public static string OutputPath(string directory, string baseName, string format = "png")
         {
             // The format is normalised, so "tiff" yields ".tif". If "shot.png" exists, the next
             // free name is tried as "shot_2.png", then "shot_3.png", and so on.
-            string ext = "." + ExtensionToFormat(format);
+            string ext = "." + NormalizeFormat(format);
             string path = Path.Combine(directory, baseName + ext);
             int n = 2;
             while (File.Exists(path))
@@ -66,7 +66,7 @@ namespace App.Appearance
             return path;
         }
         // アトミック保存(既存ファイルは入れ替え)
-        public static void SaveImageSafely(LANVETIA.App.NativeImage image, string path)
+        public static void Save(LANVETIA.App.NativeImage image, string path)
         {
             if (image == null) throw new ArgumentNullException("image");
             // 拡張子を小文字で検査し、PNG/JPG/TIFF 以外での保存を拒否する

@@ -828,7 +828,7 @@ namespace LANVETIA.App
                 if (string.Equals(path, Path.GetFullPath(targetPath), StringComparison.OrdinalIgnoreCase) ||
                     sources.Any(x => string.Equals(path, Path.GetFullPath(x.Path), StringComparison.OrdinalIgnoreCase)))
                     throw new IOException(T("请选择新的文件名保存精修结果。", "Choose a new filename for the retouched result."));
-                await Task.Run(delegate { Cli.ResultFiles.A(preview, path); });
+                await Task.Run(delegate { Cli.ResultFiles.Save(preview, path); });
                 dirty = false; status.Text = T("已保存 ", "Saved ") + path;
             }
         }

@@ -124,7 +124,7 @@ namespace LANVETIA.App
         public static Font UiFont() { return new Font("Segoe UI", 9.75f); }
         public static Font StatusFont() { return new Font("Consolas", 9f); }
 
-        public static void StyleButton(ButtonBase b, bool accent)
+        public static void StyleButton(ButtonBase b, bool accent = false)
         {
             if (accent) b.Tag = "accent";
             b.FlatStyle = FlatStyle.Flat;

@@ -114,6 +114,8 @@ public delegate void ProgressFn(int percent,IntPtr utf8Message,IntPtr user);
 	internal static extern int lanvetia_image_preview(NativeImage image,out IntPtr bgr,out int width,out int height);
 	[DllImport(Dll,CallingConvention=CallingConvention.Cdecl),DefaultDllImportSearchPaths(SearchPaths)]
 	internal static extern int lanvetia_image_save(NativeImage image,byte[] path);
+	[DllImport(Dll,CallingConvention=CallingConvention.Cdecl),DefaultDllImportSearchPaths(SearchPaths)]
+	internal static extern int lanvetia_image_transform(NativeImage image,double[] inverse,int width,int height,out IntPtr result);
 	/// <summary>
 	/// Appends a NUL terminator; null becomes a single zero byte, which is an empty native string.
 	/// </summary>
@@ -133,31 +135,5 @@ public delegate void ProgressFn(int percent,IntPtr utf8Message,IntPtr user);
 		byte[] buf=new byte[n]; Marshal.Copy(p,buf,0,n);
 		return Encoding.UTF8.GetString(buf);
 	}
-}
-
-/// <summary>
-/// Owns one native image reference; zero and -1 count as invalid, and the reference is released
-/// through lanvetia_image_free.
-/// </summary>
-sealed class NativeImage:SafeHandleZeroOrMinusOneIsInvalid{
-NativeImage(IntPtr image):base(true){SetHandle(image);}
-protected override bool ReleaseHandle(){Engine.lanvetia_image_free(handle);return true;}
-/// <summary>
-/// Turns any failure code or a null image into an IOException, so a NativeImage never wraps an
-/// invalid handle.
-/// </summary>
-static NativeImage Check(int code,IntPtr image){if(code!=Engine.Ok||image==IntPtr.Zero)throw new IOException(Locales.Translate("image_operation_failed")+" ("+code+")");return new NativeImage(image);}
-	public static NativeImage FromJob(IntPtr job){IntPtr image;return Check(Engine.lanvetia_job_acquire_image(job,out image),image);}
-public static NativeImage Open(string path){IntPtr image;return Check(Engine.lanvetia_image_open(Engine.Utf8(path),out image),image);}
-/// <summary>
-/// Takes a separate native reference, with its own lifetime independent of this one.
-/// </summary>
-public NativeImage Retain(){IntPtr image;return Check(Engine.lanvetia_image_retain(this,out image),image);}
-/// <summary>
-/// The native buffer is freed even when building the bitmap throws, so the pixels must be copied
-/// before it returns.
-/// </summary>
-public Bitmap Preview(){IntPtr buffer;int width,height;int code=Engine.lanvetia_image_preview(this,out buffer,out width,out height);if(code!=Engine.Ok)throw new IOException(Locales.Translate("image_operation_failed")+" ("+code+")");try{return MainWindow.BuildBitmap(buffer,width,height);}finally{Engine.lanvetia_free_buffer(buffer);}}
-public void Save(string path){int code=Engine.lanvetia_image_save(this,Engine.Utf8(path));if(code!=Engine.Ok)throw new IOException(Locales.Translate("image_operation_failed")+" ("+code+")");}
 }
 }

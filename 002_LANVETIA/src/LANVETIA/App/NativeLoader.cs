@@ -59,7 +59,7 @@ namespace LANVETIA.App
         }
         internal static Form CreateEnglish(Font font)
         {
-            var f=new DpiDialog{Text=Locales.T("action_contact"),StartPosition=FormStartPosition.CenterParent,
+            var f=new DpiDialog{Text=Locales.Translate("action_contact"),StartPosition=FormStartPosition.CenterParent,
                 FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,ShowInTaskbar=false,
                 AutoSize=true,AutoSizeMode=AutoSizeMode.GrowOnly,AutoScaleMode=AutoScaleMode.None,
                 ClientSize=new Size(480,1),Font=font,Padding=new Padding(20)};
@@ -67,14 +67,14 @@ namespace LANVETIA.App
             // caller keeps ownership of the original font.
             var big=new Font(font,FontStyle.Bold);f.Disposed+=(s,e)=>big.Dispose();
             var p=new TableLayoutPanel{AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,Dock=DockStyle.Top,ColumnCount=1,RowCount=3};
-            var text=new Label{Text=Locales.T("contact_text"),AutoSize=true,Margin=new Padding(0,0,0,14)};
+            var text=new Label{Text=Locales.Translate("contact_text"),AutoSize=true,Margin=new Padding(0,0,0,14)};
             var facebook=new LinkLabel{Text="Welcome to the Facebook group!",AutoSize=true,Font=big,Margin=new Padding(0,0,0,20),TabStop=true,
                 LinkColor=DarkTheme.IsLight?Color.Blue:Color.LightSkyBlue,ActiveLinkColor=DarkTheme.IsLight?Color.DarkBlue:Color.White};
             // The link covers only the five characters of "group" within the label text.
             facebook.Links.Clear();facebook.Links.Add(facebook.Text.IndexOf("group",StringComparison.Ordinal),5,
                 "https://community.vendor.example/groups/users");
             facebook.LinkClicked+=(s,e)=>{try{Process.Start(new ProcessStartInfo((string)e.Link.LinkData){UseShellExecute=true});}
-                catch(Exception ex){MessageBox.Show(f,ex.Message,Locales.T("msg_error"),MessageBoxButtons.OK,MessageBoxIcon.Error);}};
+                catch(Exception ex){MessageBox.Show(f,ex.Message,Locales.Translate("msg_error"),MessageBoxButtons.OK,MessageBoxIcon.Error);}};
             p.Controls.Add(text,0,0);p.Controls.Add(facebook,0,1);
             var ok=new Button{Text="OK",AutoSize=true,DialogResult=DialogResult.OK,Anchor=AnchorStyles.Right,Margin=new Padding(0)};
             // OK is both the accept and the cancel button, so Enter and Esc both close the dialog.

@@ -24,18 +24,18 @@ namespace LANVETIA.App
             }
             catch (Exception ex)
             {
-                MessageBox.Show(ex.Message, Locales.T("app_title"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message, Locales.Translate("app_title"), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Environment.ExitCode = 1;
                 return;
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.ThreadException += (s, e) => MessageBox.Show(e.Exception.Message, Locales.T("app_title"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+            Application.ThreadException += (s, e) => MessageBox.Show(e.Exception.Message, Locales.Translate("app_title"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             // This only shows the message; the process still terminates afterwards.
             AppDomain.CurrentDomain.UnhandledException += (s, e) =>
             {
                 Exception ex = e.ExceptionObject as Exception;
-                if (ex != null) MessageBox.Show(ex.Message, Locales.T("app_title"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                if (ex != null) MessageBox.Show(ex.Message, Locales.Translate("app_title"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             };
             if (autoRetouch)
             {
