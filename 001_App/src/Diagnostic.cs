@@ -73,7 +73,7 @@ internal static class Diagnostic {
             try{
                 // Each library is probed in a fresh copy of this executable, so a crash or a bad
                 // dependency cannot take down the report.
-                using(Process process=Process.Start(new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName,"--probe "+dll){
+                using(Process process=Process.Start(new ProcessStartInfo(typeof(Diagnostic).Assembly.Location,"--probe "+dll){
                     WorkingDirectory=Root,UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true})){
                     // Both streams are drained asynchronously before waiting, so a child that
                     // fills a pipe buffer cannot deadlock against WaitForExit.
