@@ -241,7 +241,6 @@ namespace LANVETIA.App
             regions.DrawItem += DrawRegion;
             regions.HandleCreated += delegate { UpdateRegionRowHeight(); };
             regions.FontChanged += delegate { UpdateRegionRowHeight(); };
-            DpiChanged += delegate { UpdateRegionRowHeight(); };
             regions.SelectedIndexChanged += delegate { FocusRegion(); };
             regions.MouseClick += delegate(object s, MouseEventArgs e) {
                 if (!busy && regions.IndexFromPoint(e.Location) >= 0) FocusRegion();
@@ -521,6 +520,13 @@ namespace LANVETIA.App
         protected override void OnDeactivate(EventArgs e)
         {
             EndControlPreview(); base.OnDeactivate(e);
+        }
+
+        // WM_DPICHANGED (0x02E0) remeasures the region rows; Mono's Forms has no DpiChanged event.
+        protected override void WndProc(ref Message m)
+        {
+            base.WndProc(ref m);
+            if (m.Msg == 0x02E0) UpdateRegionRowHeight();
         }
 
         private void EndControlPreview()

@@ -167,7 +167,15 @@ namespace LANVETIA.App
             _statusTimer = new System.Windows.Forms.Timer { Interval = 2000 };
             _statusTimer.Tick += UpdateDynamicStatus;
             _statusTimer.Start();
-            DpiChanged += (s, e) => ApplyDpiMetrics();
+        }
+        /// <summary>
+        /// WM_DPICHANGED (0x02E0) rescales the layout, as DpiDialog does; Mono's Forms has no
+        /// DpiChanged event.
+        /// </summary>
+        protected override void WndProc(ref Message m)
+        {
+            base.WndProc(ref m);
+            if (m.Msg == 0x02E0) ApplyDpiMetrics();
         }
         protected override void Dispose(bool disposing)
         {
