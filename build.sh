@@ -11,5 +11,6 @@ done
 if [ "$1" = test ]; then
   runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
   export PATH="$PWD/stubs:$PATH"
+  export XDG_DATA_HOME="$(mktemp -d)" XDG_CONFIG_HOME="$(mktemp -d)"
   xvfb-run -a -s "-screen 0 1600x1000x24" mono "$runner" $(find out -name '*.Tests.dll' | sort) -noshadow -parallel none
 fi

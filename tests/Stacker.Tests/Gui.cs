@@ -1,0 +1,67 @@
+using System;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using LANVETIA.App;
+using Xunit;
+
+// Drives the stacker's windows in the test process: opens them, reaches their private handlers by
+// name, and pumps the message loop until the awaited work has landed. Windows are disposed, never
+// closed: MainWindow ends the process once it is closed (job 12 runs it in its own process).
+internal static class Gui
+{
+    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+    public static MainWindow OpenMain()
+    {
+        var window = new MainWindow();
+        window.Show();
+        Pump(() => window.IsHandleCreated, 5000);
+        return window;
+    }
+    public static object Call(object target, string method, params object[] args)
+    {
+        Type type = target as Type ?? target.GetType();
+        MethodInfo info = type.GetMethod(method, Any);
+        Assert.True(info != null, type.Name + "." + method + " not found");
+        object result = info.Invoke(target is Type ? null : target, args);
+        return result;
+    }
+    public static T Field<T>(object target, string name)
+    {
+        Type type = target as Type ?? target.GetType();
+        for (; type != null; type = type.BaseType)
+        {
+            FieldInfo info = type.GetField(name, Any);
+            if (info != null) return (T)info.GetValue(target is Type ? null : target);
+        }
+        throw new MissingFieldException(target.GetType().Name, name);
+    }
+    public static void SetField(object target, string name, object value)
+    {
+        target.GetType().GetField(name, Any).SetValue(target, value);
+    }
+    // Runs the message loop until the condition holds; fails after the timeout.
+    public static void Pump(Func<bool> until, int timeoutMs = 30000)
+    {
+        DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!until())
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out waiting");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        Application.DoEvents();
+    }
+    // Modal message boxes and dialogs are answered by closing the first one that opens.
+    public static void DismissNextModal(DialogResult result = DialogResult.OK)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (s, e) =>
+        {
+            foreach (Form form in Application.OpenForms)
+                if (form.Modal) { timer.Dispose(); form.DialogResult = result; return; }
+        };
+        timer.Start();
+    }
+}
