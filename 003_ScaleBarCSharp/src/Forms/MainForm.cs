@@ -396,12 +396,6 @@ public sealed class MainForm : Form
     /// </summary>
     public bool RestartPending { get; private set; }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
-    {
-        base.OnDpiChanged(e);
-        ScheduleDpiRecreate(e.SuggestedRectangle);
-    }
-
     /// <summary>
     /// Handles WM_DPICHANGED itself and returns without calling base. The window is therefore not
     /// resized to the suggested rectangle here. That rectangle is only recorded, and the form is

@@ -106,6 +106,9 @@ public static class ScaleBarRenderer
             Alignment = StringAlignment.Center,
             LineAlignment = StringAlignment.Center,
         };
+        // Under a scaled preview Mono measures the caption a little short; without NoWrap the
+        // unit wraps onto a second line that LineLimit then hides.
+        fmt.FormatFlags |= StringFormatFlags.NoWrap;
         // A separate format object for the label, so the scale text and the label each have their
         // own format.
         using var labelFmt = new StringFormat(StringFormat.GenericTypographic)
