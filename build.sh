@@ -12,5 +12,11 @@ if [ "$1" = test ]; then
   runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
   export PATH="$PWD/stubs:$PATH"
   export XDG_DATA_HOME="$(mktemp -d)" XDG_CONFIG_HOME="$(mktemp -d)"
-  xvfb-run -a -s "-screen 0 1600x1000x24" mono "$runner" $(find out -name '*.Tests.dll' | sort) -noshadow -parallel none
+  # One runner process per test assembly: under Mono the runner crashed when the stacker's
+  # tests followed another assembly in the same process.
+  status=0
+  for tests in $(find out -name '*.Tests.dll' | sort); do
+    xvfb-run -a -s "-screen 0 1600x1000x24" mono "$runner" "$tests" -noshadow -parallel none || status=1
+  done
+  exit $status
 fi
