@@ -53,14 +53,15 @@ internal static class Gui
         }
         Application.DoEvents();
     }
-    // Modal message boxes and dialogs are answered by closing the first one that opens.
-    public static void DismissNextModal(DialogResult result = DialogResult.OK)
+    // Modal message boxes and dialogs are answered by closing the first one that opens, after
+    // letting the caller read or fill it.
+    public static void DismissNextModal(DialogResult result = DialogResult.OK, Action<Form> answer = null)
     {
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (s, e) =>
         {
             foreach (Form form in Application.OpenForms)
-                if (form.Modal) { timer.Dispose(); form.DialogResult = result; return; }
+                if (form.Modal) { timer.Dispose(); answer?.Invoke(form); form.DialogResult = result; return; }
         };
         timer.Start();
     }

@@ -10,6 +10,7 @@ namespace Cli {
         public string CacheDirectory = "";
         public string OutputFormat = "png";
         string language = "zh";
+        public string Language { get { return language; } set { language = value; } }
         public bool UseChroma = true;
         public bool EdgeProfiles = true;
 

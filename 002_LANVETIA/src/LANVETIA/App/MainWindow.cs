@@ -1164,6 +1164,8 @@ namespace LANVETIA.App
             language = language == "en" ? "en" : "zh";
             if (Locales.Lang == language) return;
             string previous = Locales.Lang;
+            try { _preferences.Language = language; _preferences.Save(); }
+            catch (Exception ex) { _preferences.Language = previous; MessageBox.Show(this, ex.Message, Locales.Translate("msg_error")); return; }
             Locales.Lang = language; StartupAds.Refresh(language);
             SuspendLayout();
             try

@@ -37,6 +37,8 @@ namespace LANVETIA.App
                 Exception ex = e.ExceptionObject as Exception;
                 if (ex != null) MessageBox.Show(ex.Message, Locales.Translate("app_title"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             };
+            // The saved language holds for every window, the startup notice included.
+            Locales.Lang = Cli.AppearanceSettings.LoadDefault().Language;
             if (autoRetouch)
             {
                 // Auto-retouch skips the startup notice.
