@@ -159,7 +159,7 @@ LV_API int lanvetia_auto_add(lv_auto *a, lv_image *img, int id, double *inverse)
 
 /* A pixel is a candidate where a source's local sharpness exceeds the target's by the factor
  * 1 + threshold/25 and by an absolute margin growing with the threshold; regions are the
- * 8-connected candidate areas of at least minimumArea pixels, in scan order. */
+ * 8-connected candidate areas, holes filled, of at least minimumArea pixels, in scan order. */
 LV_API int lanvetia_auto_detect(lv_auto *a, float threshold, int minimumArea)
 {
     if (!a || !isfinite(threshold)) return LV_ERR_ARG;
@@ -182,7 +182,15 @@ LV_API int lanvetia_auto_detect(lv_auto *a, float threshold, int minimumArea)
             if (valid[p] && ss[p] > st[p] * k && ss[p] - st[p] > margin && ss[p] > best[p]) { best[p] = ss[p]; who[p] = i; }
         free(ss);
     }
-    for (size_t p = 0; p < N; p++) valid[p] = who[p] >= 0;
+    /* Holes (non-candidate areas that do not reach the border) join the region around them, so a
+     * repair leaves no unrepaired specks inside it. */
+    for (size_t p = 0; p < N; p++) valid[p] = who[p] < 0;
+    if (!(comps = lv_components(valid, W, H, labels, &n))) goto out;
+    for (size_t p = 0; p < N; p++) {
+        const lv_comp *c = labels[p] ? &comps[labels[p] - 1] : NULL;
+        valid[p] = !c || (c->x0 > 0 && c->y0 > 0 && c->x1 < W - 1 && c->y1 < H - 1);
+    }
+    free(comps);
     if (!(comps = lv_components(valid, W, H, labels, &n))) goto out;
     int *remap = calloc((size_t)n + 1, sizeof *remap), kept = 0;
     a->regions = calloc((size_t)n + 1, sizeof *a->regions);
@@ -198,7 +206,7 @@ LV_API int lanvetia_auto_detect(lv_auto *a, float threshold, int minimumArea)
         }
     for (size_t p = 0; p < N; p++) {
         labels[p] = remap[labels[p]];
-        if (labels[p]) votes[(size_t)labels[p] * a->nsrc + who[p]]++;
+        if (labels[p] && who[p] >= 0) votes[(size_t)labels[p] * a->nsrc + who[p]]++;
     }
     for (int g = 1; g <= kept; g++) {                    /* the source sharpest over most of the region */
         int bi = 0;

@@ -122,6 +122,9 @@ namespace LANVETIA.App
             // root is kept at least as tall as the viewport, so the percent row fills the window.
             // If the layout needs more room, the viewport scrolls.
             viewport.ClientSizeChanged += delegate(object s, EventArgs e) { root.MinimumSize = new Size(0, viewport.ClientSize.Height); };
+            // The viewport gets its first size before the handler above exists, so the height is
+            // also applied once at load.
+            Load += delegate { root.MinimumSize = new Size(0, viewport.ClientSize.Height); };
 
             root.Controls.Add(stepHint, 0, 0);
             AddButton(actions, T("加载素材（左）", "Load sources (left)"), LoadSources);
