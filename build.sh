@@ -11,7 +11,7 @@ done
 if [ "$1" = test ]; then
   runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
   export PATH="$PWD/stubs:$PATH"
-  export XDG_DATA_HOME="$(mktemp -d)" XDG_CONFIG_HOME="$(mktemp -d)"
+  export HOME="$(mktemp -d)" XDG_DATA_HOME="$(mktemp -d)" XDG_CONFIG_HOME="$(mktemp -d)"
   # One runner process per test assembly: under Mono the runner crashed when the stacker's
   # tests followed another assembly in the same process.
   status=0

@@ -307,6 +307,10 @@ public sealed class ScaleBarAppTests : IDisposable
     /// <summary>Runs each step on the next modal dialog that opens, in order.</summary>
     private static void Answer(params Action<Form>[] steps)
     {
+        // Mono's file dialogs reopen in the last one's folder; they spin for ever once it is deleted
+        // and can hang when answered while drawing thumbnails: the next one opens in an empty folder.
+        string empty = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "empty-file-dialog-folder")).FullName;
+        typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig").GetMethod("SetValue").Invoke(null, new object[] { "FileDialog", "LastFolder", empty });
         var queue = new Queue<Action<Form>>(steps);
         var done = new HashSet<Form>();
         var timer = new Timer { Interval = 50 };

@@ -33,6 +33,7 @@ public class AutoRetouchTests : IDisposable
     // Answers the next file dialog as a user would: types into its file-name box and presses Open or Save.
     private static void AnswerFileDialog(string text, Action<string> proposed = null)
     {
+        Gui.FileDialogStartsEmpty();
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (s, e) =>
         {

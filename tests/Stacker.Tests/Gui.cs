@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -40,6 +41,14 @@ internal static class Gui
     public static void SetField(object target, string name, object value)
     {
         target.GetType().GetField(name, Any).SetValue(target, value);
+    }
+    // Mono's file dialogs reopen in the folder the last one ended in. They spin for ever when it
+    // has since been deleted (as every test's folder is), and can hang when answered while still
+    // drawing thumbnails of its images: the next one opens in an empty folder instead.
+    public static void FileDialogStartsEmpty()
+    {
+        string empty = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "empty-file-dialog-folder")).FullName;
+        typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig").GetMethod("SetValue", Any).Invoke(null, new object[] { "FileDialog", "LastFolder", empty });
     }
     // Runs the message loop until the condition holds; fails after the timeout.
     public static void Pump(Func<bool> until, int timeoutMs = 30000)

@@ -367,6 +367,8 @@ namespace LANVETIA.App
             {
                 // The finally block always re-issues Close, even if clearing the cache throws.
                 _closeReady = true;
+                // Mono's Forms ignores WM_CLOSE on a disabled form, so the window is enabled again.
+                Enabled = true;
                 Close();
             }
         }
@@ -882,12 +884,13 @@ namespace LANVETIA.App
         }
 
         /// <summary>
-        /// Each switch between a digit run and a non-digit run is marked with \x01, which sorts
-        /// below every printable character. "a1b" becomes "a\x011\x01b", and "1a" becomes
-        /// "\x011\x01a".
+        /// Digit runs are padded with zeros to 20 places, so "img2" sorts before "img10". Each
+        /// switch between a digit run and a non-digit run is marked with \x01, which sorts below
+        /// every printable character: "a1b" becomes "a\x0100…01\x01b".
         /// </summary>
         private static string NaturalKey(string name)
         {
+            name = Regex.Replace(name, @"\d+", m => m.Value.PadLeft(20, '0'));
             var key = new StringBuilder();
             bool numeric = false;
             foreach (char character in name)
