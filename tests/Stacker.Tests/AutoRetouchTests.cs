@@ -30,23 +30,6 @@ public class AutoRetouchTests : IDisposable
         return Path.Combine(root, name);
     }
 
-    // Answers the next file dialog as a user would: types into its file-name box and presses Open or Save.
-    private static void AnswerFileDialog(string text, Action<string> proposed = null)
-    {
-        Gui.FileDialogStartsEmpty();
-        var timer = new System.Windows.Forms.Timer { Interval = 100 };
-        timer.Tick += (s, e) =>
-        {
-            foreach (Form form in Application.OpenForms)
-                if (form.Modal && form.AcceptButton is Button open)
-                {
-                    timer.Dispose();
-                    ComboBox name = form.Controls.OfType<ComboBox>().First(c => c.DropDownStyle != ComboBoxStyle.DropDownList);
-                    proposed?.Invoke(name.Text); name.Text = text; open.PerformClick(); return;
-                }
-        };
-        timer.Start();
-    }
     private static void Click(AutoRetouchWindow w, string button) { Gui.Field<Button>(w, button).PerformClick(); Idle(w); }
     private static void Idle(AutoRetouchWindow w) { Gui.Pump(() => !Gui.Field<bool>(w, "busy") && !Gui.Field<System.Windows.Forms.Timer>(w, "refreshTimer").Enabled); }
     private static Bitmap Right(AutoRetouchWindow w) { return Gui.Field<Bitmap>(Gui.Field<MagnifierView>(w, "right"), "_bitmap"); }
@@ -60,8 +43,8 @@ public class AutoRetouchTests : IDisposable
         string target = Image("target.png", (x, y) => !A.Contains(x, y) && !B.Contains(x, y));
         var w = new AutoRetouchWindow(); w.Show();
         var actions = Gui.Field<FlowLayoutPanel>(w, "actions");
-        AnswerFileDialog("\"" + a + "\" \"" + b + "\""); ((Button)actions.Controls[0]).PerformClick(); Idle(w);
-        AnswerFileDialog(target); ((Button)actions.Controls[1]).PerformClick(); Idle(w);
+        Gui.AnswerFileDialog("\"" + a + "\" \"" + b + "\""); ((Button)actions.Controls[0]).PerformClick(); Idle(w);
+        Gui.AnswerFileDialog(target); ((Button)actions.Controls[1]).PerformClick(); Idle(w);
         Click(w, "detect");
         return w;
     }
@@ -93,7 +76,7 @@ public class AutoRetouchTests : IDisposable
             Assert.Equal("Retouch,Skip", States(w));
             Click(w, "repair");
             string proposed = null, saved = Path.Combine(root, "target_retouched.tif");
-            AnswerFileDialog(Path.Combine(root, "target_retouched"), name => proposed = name);
+            Gui.AnswerFileDialog(Path.Combine(root, "target_retouched"), name => proposed = name);
             Click(w, "save");
             Assert.Equal("target_retouched", proposed);
             using (NativeImage image = NativeImage.Open(saved)) using (Bitmap result = image.Preview())

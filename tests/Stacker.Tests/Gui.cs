@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -42,13 +43,30 @@ internal static class Gui
     {
         target.GetType().GetField(name, Any).SetValue(target, value);
     }
-    // Mono's file dialogs reopen in the folder the last one ended in. They spin for ever when it
-    // has since been deleted (as every test's folder is), and can hang when answered while still
-    // drawing thumbnails of its images: the next one opens in an empty folder instead.
-    public static void FileDialogStartsEmpty()
+    // Answers the next file dialog as a user would: types into its file-name box and presses Open
+    // or Save; proposed gets the name the dialog offered. Mono's file dialogs reopen in the folder
+    // the last one ended in. They spin for ever when it has since been deleted (as every test's
+    // folder is), and can hang when answered while still drawing thumbnails of its images: this
+    // one opens in an empty folder instead.
+    public static void AnswerFileDialog(string text, Action<string> proposed = null)
     {
         string empty = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "empty-file-dialog-folder")).FullName;
         typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig").GetMethod("SetValue", Any).Invoke(null, new object[] { "FileDialog", "LastFolder", empty });
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        int shown = 0;
+        timer.Tick += (s, e) =>
+        {
+            // The answer waits a second after the dialog shows: Mono's save dialog, answered at
+            // once, can wait for ever on close.
+            foreach (Form form in Application.OpenForms)
+                if (form.Modal && form.Visible && form.AcceptButton is Button open && ++shown > 10)
+                {
+                    timer.Dispose();
+                    ComboBox name = form.Controls.OfType<ComboBox>().First(c => c.DropDownStyle != ComboBoxStyle.DropDownList);
+                    proposed?.Invoke(name.Text); name.Text = text; open.PerformClick(); return;
+                }
+        };
+        timer.Start();
     }
     // Runs the message loop until the condition holds; fails after the timeout.
     public static void Pump(Func<bool> until, int timeoutMs = 30000)

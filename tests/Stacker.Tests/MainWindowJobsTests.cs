@@ -55,21 +55,6 @@ public class MainWindowJobsTests : IDisposable
             }
     }
     private static void AssertGrey(Color c) { Assert.True(Math.Abs(c.R - 125) < 20 && Math.Abs(c.G - 125) < 20 && Math.Abs(c.B - 125) < 20, c.ToString()); }
-    // Answers the next modal window with the given action, once it has been shown for a second
-    // (Mono's file dialog waits on close for the thumbnails it is still making, and would hang).
-    private static void OnNextModal(Action<Form> answer)
-    {
-        Gui.FileDialogStartsEmpty();
-        var timer = new System.Windows.Forms.Timer { Interval = 100 };
-        int shown = 0;
-        timer.Tick += (s, e) =>
-        {
-            Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible);
-            if (form != null && ++shown > 10) { timer.Dispose(); answer(form); }
-        };
-        timer.Start();
-    }
-    private static IEnumerable<Control> All(Control parent) { return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))); }
 
     [Fact]
     public void LoadStackSortsSkipsWarnsPreviewsReordersAndDeletes()
@@ -209,11 +194,7 @@ public class MainWindowJobsTests : IDisposable
         foreach (var save in saves)
         {
             string path = Path.Combine(root, save.name);
-            OnNextModal(form =>
-            {
-                foreach (ComboBox box in All(form).OfType<ComboBox>().Where(c => c.DropDownStyle == ComboBoxStyle.DropDown)) box.Text = path;
-                ((Button)form.AcceptButton).PerformClick();
-            });
+            Gui.AnswerFileDialog(path);
             save.open();
             Gui.Pump(() => File.Exists(path));
             Assert.Equal(save.magic, File.ReadAllBytes(path).Take(save.magic.Length));
@@ -248,11 +229,10 @@ public class MainWindowJobsTests : IDisposable
         CliTests.MakeFrames(dir);
         for (int k = 1; k <= 3; k++) File.Copy(Path.Combine(dir, "frame_" + k + ".png"), Path.Combine(dir, "frame_" + (k + 3) + ".png"));
         File.WriteAllText(Path.Combine(dir, "bee_batch_g001.tif"), "earlier run");
-        Action<string, int, int> batch = (folder, size, format) => OnNextModal(form =>
+        Action<string, int, int> batch = (folder, size, format) => Gui.DismissNextModal(DialogResult.OK, form =>
         {
             var dialog = (BatchDialog)form;
             dialog.Source.Text = folder; dialog.GroupSize.Value = size; dialog.Format.SelectedIndex = format;
-            ((Button)dialog.AcceptButton).PerformClick();
         });
         batch(dir, 3, 2);
         Menu("action_batch_process").PerformClick();

@@ -45,13 +45,8 @@ namespace LANVETIA.App
             return path;
         }
 
-        /// <summary>Quotes a path as one argument: backslashes before the closing quote are doubled.</summary>
-        internal static string a(string path)
-        {
-            string text = path ?? "";
-            int slashes = text.Length - text.TrimEnd('\\').Length;
-            return "\"" + text.Replace("\"", "\\\"") + new string('\\', slashes) + "\"";
-        }
+        /// <summary>Quotes a path as one argument.</summary>
+        internal static string a(string path) { return ExplorerPath.Quote(path); }
 
         /// <summary>Checks the settings before a run; the program path is normalised in place.</summary>
         internal static void A(ConversionSettings settings)
