@@ -137,6 +137,16 @@ public sealed class ScaleBarAppTests : IDisposable
         Field<ComboBox>(dialog, "_magCombo").Text = "10x";
         Field<TextBox>(dialog, "_actualLengthEntry").Text = "200";
         Assert.Equal("2", Field<TextBox>(dialog, "_resolutionBox").Text);
+        // Dragging the line's end out after the length is typed: the resolution follows the line.
+        var preview = Field<CalibrationPictureBox>(form, "_preview");
+        foreach (var (name, x) in new[] { ("OnMouseDown", 800f), ("OnMouseMove", 1000f), ("OnMouseUp", 1000f) })
+        {
+            var s = preview.ImageToScreen(new PointF(x, 400));
+            Call(preview, name, new MouseEventArgs(MouseButtons.Left, 1, (int)Math.Round(s.X), (int)Math.Round(s.Y), 0));
+        }
+        Assert.InRange(preview.PixelDistance, 590, 610);
+        Assert.Equal((preview.PixelDistance / 200).ToString("0.####"), Field<TextBox>(dialog, "_resolutionBox").Text);
+        preview.EndPoint2 = new PointF(800, 400);
         Call(dialog, "Apply", true);
         var dx = Field<TextBox>(form, "_dxEntry");
         var unit = Field<ComboBox>(form, "_unitCombo");

@@ -70,7 +70,10 @@ public class MainWindowJobsTests : IDisposable
         Assert.Equal(DragDropEffects.Copy, drop.Effect);
         Gui.Call(w, "OnDragDrop", drop);
         Assert.Equal(new[] { "frame_1.png", "frame_2.png", "frame_10.png" }, Sources.Items.Cast<string>());
-        Assert.Contains(Locales.FormatTranslated("status_skipped_results", 2), Status);
+        // The status tells what was loaded (frames, mean size in MB), then the skipped results once.
+        double meanMb = Sources.Items.Cast<string>().Average(n => new FileInfo(Path.Combine(dir, n)).Length) / (1024.0 * 1024.0);
+        string loaded = Locales.FormatTranslated("status_loaded_fmt", 3, meanMb) + "  " + Locales.FormatTranslated("status_skipped_results", 2);
+        Assert.Equal(loaded, Status);
         Assert.True(F<Label>("_sequenceWarning").Visible);
         // The list and the slider show a frame each and follow each other.
         var view = F<MagnifierView>("_sourceView");
@@ -93,6 +96,7 @@ public class MainWindowJobsTests : IDisposable
         Assert.Empty(Sources.Items);
         Gui.Call(w, "LoadStackFolder", dir);
         Assert.Equal(3, Sources.Items.Count);
+        Assert.Equal(loaded, Status);
         Menu("action_clear_stack").PerformClick();
         Assert.Empty(Sources.Items);
         Assert.Equal(Locales.Translate("msg_no_stack"), Status);

@@ -357,7 +357,7 @@ public sealed class CalibrationDialog : Form
         if (_pixelCountBox is null) return;
         double dx = _preview.PixelDistance;
         _pixelCountBox.Text = dx.ToString("0.000");
-        UpdateApplyEnabled();
+        UpdateResolution();
     }
 
     private void UpdateResolution()

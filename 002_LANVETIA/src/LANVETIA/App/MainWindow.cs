@@ -814,6 +814,8 @@ namespace LANVETIA.App
             _sourceOrderReverse = false;
             _btnSourceOrder.Checked = false;
             RefreshFileList();
+            double meanMb = files.Average(f => new FileInfo(f).Length) / (1024.0 * 1024.0);
+            SetStatus(() => Locales.FormatTranslated("status_loaded_fmt", files.Count, meanMb));
             if (skippedResults > 0)
                 AppendStatus(() => "  " + Locales.FormatTranslated("status_skipped_results", skippedResults));
         }
