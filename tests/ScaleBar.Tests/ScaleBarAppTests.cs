@@ -139,11 +139,9 @@ public sealed class ScaleBarAppTests : IDisposable
         Assert.Equal("2", Field<TextBox>(dialog, "_resolutionBox").Text);
         // Dragging the line's end out after the length is typed: the resolution follows the line.
         var preview = Field<CalibrationPictureBox>(form, "_preview");
-        foreach (var (name, x) in new[] { ("OnMouseDown", 800f), ("OnMouseMove", 1000f), ("OnMouseUp", 1000f) })
-        {
-            var s = preview.ImageToScreen(new PointF(x, 400));
-            Call(preview, name, new MouseEventArgs(MouseButtons.Left, 1, (int)Math.Round(s.X), (int)Math.Round(s.Y), 0));
-        }
+        Call(preview, "OnMouseDown", At(preview, 800, 400));
+        Call(preview, "OnMouseMove", At(preview, 1000, 400));
+        Call(preview, "OnMouseUp", At(preview, 1000, 400));
         Assert.InRange(preview.PixelDistance, 590, 610);
         Assert.Equal((preview.PixelDistance / 200).ToString("0.####"), Field<TextBox>(dialog, "_resolutionBox").Text);
         preview.EndPoint2 = new PointF(800, 400);
@@ -338,11 +336,17 @@ public sealed class ScaleBarAppTests : IDisposable
     {
         foreach (var (x, y) in points)
         {
-            var s = preview.ImageToScreen(new PointF(x, y));
-            var e = new MouseEventArgs(MouseButtons.Left, 1, (int)Math.Round(s.X), (int)Math.Round(s.Y), 0);
+            var e = At(preview, x, y);
             Call(preview, "OnMouseDown", e);
             Call(preview, "OnMouseUp", e);
         }
+    }
+
+    // A left-button mouse event at an image point, in the preview's screen coordinates.
+    private static MouseEventArgs At(CalibrationPictureBox preview, float x, float y)
+    {
+        var s = preview.ImageToScreen(new PointF(x, y));
+        return new MouseEventArgs(MouseButtons.Left, 1, (int)Math.Round(s.X), (int)Math.Round(s.Y), 0);
     }
 
     private static void AssertNear(double expected, string unit, string label)
