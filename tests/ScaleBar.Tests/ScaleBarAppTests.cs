@@ -125,6 +125,21 @@ public sealed class ScaleBarAppTests : IDisposable
         Field<ComboBox>(form, "_colorCombo").SelectedIndex = 2;
         using var shown = ScaleBarRenderer.Render(Field<Bitmap>(form, "_image"), preview.BarOptions);
         Assert.InRange(LongestRun(shown, Color.Red), 199, 201);
+
+        // The caption sits below the bar (ScaleLoc Bottom) and a label on its own side, here right.
+        preview.BarOptions.Label = "W";
+        preview.BarOptions.LabelLoc = SidePlacement.Right;
+        using var labelled = ScaleBarRenderer.Render(Field<Bitmap>(form, "_image"), preview.BarOptions);
+        var frame = Rectangle.Round(Layout(preview.BarOptions).WindowExtent);
+        var red = (from y in Enumerable.Range(frame.Top, frame.Height) from x in Enumerable.Range(frame.Left, frame.Width)
+                   let c = labelled.GetPixel(x, y) where c.R > 200 && c.G < 100 select new Point(x, y)).ToList();
+        var bar = red.Where(p => labelled.GetPixel(p.X, p.Y).ToArgb() == Color.Red.ToArgb()).GroupBy(p => p.Y).Where(row => row.Count() >= 199).SelectMany(row => row).ToList();
+        int barLeft = bar.Min(p => p.X), barRight = bar.Max(p => p.X), barTop = bar.Min(p => p.Y), barBottom = bar.Max(p => p.Y);
+        var caption = red.Where(p => p.X >= barLeft && p.X <= barRight && (p.Y < barTop || p.Y > barBottom)).ToList();
+        Assert.NotEmpty(caption);
+        Assert.All(caption, p => Assert.True(p.Y > barBottom));
+        Assert.Contains(red, p => p.X > barRight + 2);
+        Assert.DoesNotContain(red, p => p.X < barLeft);
     }
 
     // Job 18: calibration to a pixel size, and a preset saved, applied and deleted.

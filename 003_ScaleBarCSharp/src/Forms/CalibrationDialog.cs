@@ -306,7 +306,7 @@ public sealed class CalibrationDialog : Form
         // line before the dialog is shown.
         OnLineChanged(null, EventArgs.Empty);
         UpdateResolution();
-        _actualLengthEntry.Focus();
+        ActiveControl = _actualLengthEntry;
     }
 
     protected override void OnLoad(EventArgs e)

@@ -429,17 +429,19 @@ public sealed class CalibrationPictureBox : PictureBox
             g.ScaleTransform(
                 (float)vp.Width / Image.Width,
                 (float)vp.Height / Image.Height);
-            var info = ScaleBarRenderer.DrawScaleBar(g, new RectangleF(0f, 0f, Image.Width, Image.Height), toDraw, 96f);
-            // The transform is restored before the overlays draw, so they keep working in screen
-            // coordinates.
-            g.Restore(state);
+            ScaleBarInfo info;
+            try { info = ScaleBarRenderer.DrawScaleBar(g, new RectangleF(0f, 0f, Image.Width, Image.Height), toDraw, 96f); }
+            // The transform is restored before the overlays draw, also when the renderer fails, so
+            // they keep working in screen coordinates.
+            finally { g.Restore(state); }
 
             // remember the drawn extent for hit-testing and dragging
             _barFrame = info.WindowExtent;
         }
         catch
         {
-            // never crash the preview on renderer failure
+            // never crash the preview on renderer failure; no bar is drawn, so none can be grabbed
+            _barFrame = RectangleF.Empty;
         }
     }
 

@@ -546,6 +546,7 @@ public sealed class MainForm : Form
         _lenFracTrack.Value = Clamp(s.LenFrac, _lenFracTrack.Minimum, _lenFracTrack.Maximum);
         _boxAlphaTrack.Value = Clamp(s.BoxAlpha, _boxAlphaTrack.Minimum, _boxAlphaTrack.Maximum);
         _fontSizeTrack.Value = Clamp(s.FontSize, _fontSizeTrack.Minimum, _fontSizeTrack.Maximum);
+        _preview.FontScale = _fontSizeTrack.Value / 10f;
         _fontSizeValueLabel.Text = $"文字大小: {_fontSizeTrack.Value} pt";
 
         SelectComboColor(_colorCombo, ref _customColorIndex, s.Color);
@@ -581,7 +582,11 @@ public sealed class MainForm : Form
         // Assign the image only when one exists. Without an image, ShowPlaceholder below puts the
         // placeholder bitmap in its place.
         if (_image != null)
+        {
+            // The constructor's placeholder goes with the image in its place.
+            _preview.Image?.Dispose();
             _preview.Image = _image;
+        }
         _turnLeftBtn.Enabled = _turnRightBtn.Enabled = _mirrorBtn.Enabled = _image != null;
 
         if (_image != null) RefreshBar();
@@ -949,10 +954,12 @@ public sealed class MainForm : Form
         try
         {
             // The new bitmap is created before the old one is disposed. If the file cannot be
-            // read, the current image and its annotations stay untouched. A Bitmap built from a
-            // path keeps that file open for as long as the bitmap exists.
-            var bmp = new Bitmap(path);
-            _image?.Dispose();
+            // read, the current image and its annotations stay untouched. It is read from the
+            // file's bytes, because a Bitmap built from a path keeps that file open for as long as
+            // the bitmap exists.
+            var bmp = new Bitmap(new MemoryStream(File.ReadAllBytes(path)));
+            // Without an image the preview holds the placeholder, which goes instead.
+            (_image ?? _preview.Image)?.Dispose();
             _image = bmp;
             _imgPath = path;
             // Measurements and a dragged bar position belong to the old image's pixels, so they
@@ -1297,7 +1304,7 @@ public sealed class MainForm : Form
         g.Clear(Color.FromArgb(30, 30, 30));
         using var brush = new SolidBrush(Color.FromArgb(0x99, 0x99, 0x99));
         using var font = new Font("Microsoft YaHei UI", 14);
-        var sf = new StringFormat
+        using var sf = new StringFormat
         {
             Alignment = StringAlignment.Center,
             LineAlignment = StringAlignment.Center,

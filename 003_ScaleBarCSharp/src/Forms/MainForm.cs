@@ -502,6 +502,7 @@ public sealed class MainForm : Form
         _lenFracTrack.Value = MathEx.Clamp(s.LenFrac, _lenFracTrack.Minimum, _lenFracTrack.Maximum);
         _boxAlphaTrack.Value = MathEx.Clamp(s.BoxAlpha, _boxAlphaTrack.Minimum, _boxAlphaTrack.Maximum);
         _fontSizeTrack.Value = MathEx.Clamp(s.FontSize, _fontSizeTrack.Minimum, _fontSizeTrack.Maximum);
+        _preview.FontScale = _fontSizeTrack.Value / 10f;
         _fontSizeValueLabel.Text = UiText.T(
             $"文字大小: {_fontSizeTrack.Value} pt",
             $"Font size: {_fontSizeTrack.Value} pt");
@@ -549,6 +550,8 @@ public sealed class MainForm : Form
 
         if (_image != null)
         {
+            // The constructor's placeholder goes with the image in its place.
+            _preview.Image?.Dispose();
             _preview.Image = _image;
         }
 
@@ -888,14 +891,16 @@ public sealed class MainForm : Form
 
     /// <summary>
     /// The new Bitmap is created before the old one is disposed. If loading throws, the current
-    /// image, measurements and bar position stay as they were.
+    /// image, measurements and bar position stay as they were. It is read from the file's bytes,
+    /// so the file stays free to be saved over.
     /// </summary>
     private void LoadImageFromFile(string path)
     {
         try
         {
-            var bmp = new Bitmap(path);
-            _image?.Dispose();
+            var bmp = new Bitmap(new MemoryStream(File.ReadAllBytes(path)));
+            // Without an image the preview holds the placeholder, which goes instead.
+            (_image ?? _preview.Image)?.Dispose();
             _image = bmp;
             _imgPath = path;
             // Measurements and a dragged bar position are in the old image's pixel coordinates, so
@@ -1268,7 +1273,7 @@ public sealed class MainForm : Form
         g.Clear(Color.FromArgb(30, 30, 30));
         using var brush = new SolidBrush(Color.FromArgb(153, 153, 153));
         using var font = new Font("Microsoft YaHei UI", 14f);
-        var format = new StringFormat
+        using var format = new StringFormat
         {
             Alignment = StringAlignment.Center,
             LineAlignment = StringAlignment.Center,

@@ -32,11 +32,20 @@ public static class ScaleBarRenderer
         graphics.PixelOffsetMode = PixelOffsetMode.Half;
         graphics.DrawImage(source, new Rectangle(0, 0, source.Width, source.Height));
 
-        DrawScaleBar(
-            graphics,
-            new RectangleF(0, 0, source.Width, source.Height),
-            options,
-            dpi);
+        try
+        {
+            DrawScaleBar(
+                graphics,
+                new RectangleF(0, 0, source.Width, source.Height),
+                options,
+                dpi);
+        }
+        catch
+        {
+            graphics.Dispose();
+            output.Dispose();
+            throw;
+        }
 
         return output;
     }
@@ -210,7 +219,7 @@ public static class ScaleBarRenderer
         // 8) Draw external label
         if (labelBox is not null && !string.IsNullOrEmpty(options.Label))
         {
-            // The label rect always starts at 0,0 relative to the block, for every LabelLoc.
+            // The label rect is relative to the merged block.
             var relLabelRect = labelBox.Value.TextRect;
             var absLabelRect = new RectangleF(
                 anchorRect.X + relLabelRect.X,
@@ -290,9 +299,9 @@ public static class ScaleBarRenderer
             float barX = (blockW - barW) / 2f;
             float textX = (blockW - textMeasured.Width) / 2f;
 
-            // With Bottom the text is placed first and the bar below it; with Top the bar comes
+            // With Top the text is placed first and the bar below it; with Bottom the bar comes
             // first.
-            if (scaleLoc == SidePlacement.Bottom)
+            if (scaleLoc == SidePlacement.Top)
             {
                 textRel = new RectangleF(textX, 0, textMeasured.Width, textMeasured.Height);
                 barRel = new RectangleF(barX, textMeasured.Height + sepPx, barW, barH);
@@ -311,9 +320,9 @@ public static class ScaleBarRenderer
             float barY = (blockH - barH) / 2f;
             float textY = (blockH - textMeasured.Height) / 2f;
 
-            // With Right the text is placed at the left edge and the bar after it; with Left the
+            // With Left the text is placed at the left edge and the bar after it; with Right the
             // bar comes first.
-            if (scaleLoc == SidePlacement.Right)
+            if (scaleLoc == SidePlacement.Left)
             {
                 textRel = new RectangleF(0, textY, textMeasured.Width, textMeasured.Height);
                 barRel = new RectangleF(textMeasured.Width + sepPx, barY, barW, barH);
@@ -334,8 +343,8 @@ public static class ScaleBarRenderer
     }
 
     /// <summary>
-    /// The label is measured at its natural single-line size; its placement side is applied later
-    /// when merging with the scale box.
+    /// The label is measured at its natural single-line size and placed, relative to the merged
+    /// block, on its side of the scale box and centred along it.
     /// </summary>
     private static LabelBoxLayout LayoutLabel(
         string label,
@@ -348,7 +357,19 @@ public static class ScaleBarRenderer
         // Keep label at natural single-line size (no wrapping at left/right).
         var labelSize = MeasureString(label, font, fmt);
 
-        var labelRect = new RectangleF(0, 0, labelSize.Width, labelSize.Height);
+        float labelX = labelLoc switch
+        {
+            SidePlacement.Left => 0,
+            SidePlacement.Right => scaleSize.Width + sepPx,
+            _ => Math.Max(0, (scaleSize.Width - labelSize.Width) / 2f),
+        };
+        float labelY = labelLoc switch
+        {
+            SidePlacement.Top => 0,
+            SidePlacement.Bottom => scaleSize.Height + sepPx,
+            _ => Math.Max(0, (scaleSize.Height - labelSize.Height) / 2f),
+        };
+        var labelRect = new RectangleF(labelX, labelY, labelSize.Width, labelSize.Height);
 
         return new LabelBoxLayout
         {
@@ -394,7 +415,7 @@ public static class ScaleBarRenderer
 
             float scaleY = (totalH - scaleBox.Size.Height) / 2f;
 
-            if (labelLoc == SidePlacement.Right)
+            if (labelLoc == SidePlacement.Left)
             {
                 scaleOffset = new PointF(labelBox.Size.Width + sepPx, scaleY);
             }

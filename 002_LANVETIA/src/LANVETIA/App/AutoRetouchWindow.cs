@@ -844,7 +844,7 @@ namespace LANVETIA.App
 
         private async Task SetDecision(ReviewState state)
         {
-            if (parametersChanged || Current == null) return;
+            if (parametersChanged || Current == null || !DiscardPreview()) return;
             ClearPreview(); int id = Current.Region.Id; Current.State = state;
             // Writing the same item back makes the ListBox redraw the row with its new state. The
             // changing flag keeps FocusRegion from reacting.
@@ -856,7 +856,7 @@ namespace LANVETIA.App
 
         private Task SetAllDecisions(ReviewState state)
         {
-            if (parametersChanged || session == null) return Task.FromResult(0);
+            if (parametersChanged || session == null || !DiscardPreview()) return Task.FromResult(0);
             ClearPreview();
             int selectedIndex = regions.SelectedIndex, topIndex = regions.TopIndex;
             foreach (RegionReview review in reviews) review.State = state;

@@ -160,7 +160,8 @@ namespace LANVETIA.App
                 using (var b = new SolidBrush(sel ? PrimaryBlue : ((e.State & DrawItemState.HotLight) != 0 ? ButtonHover : ListBg)))
                     e.Graphics.FillRectangle(b, e.Bounds);
                 using (var t = new SolidBrush(sel ? Color.White : Text))
-                    e.Graphics.DrawString(lobText(lb, e.Index), UiFont(), t, new RectangleF(e.Bounds.X + 6, e.Bounds.Y, e.Bounds.Width - 8, e.Bounds.Height), StringFormat.GenericDefault);
+                using (var font = UiFont())
+                    e.Graphics.DrawString(lobText(lb, e.Index), font, t, new RectangleF(e.Bounds.X + 6, e.Bounds.Y, e.Bounds.Width - 8, e.Bounds.Height), StringFormat.GenericDefault);
             };
         }
 

@@ -143,7 +143,8 @@ namespace LANVETIA.App
                 {
                     using (Font f = new Font("Microsoft YaHei", 12))
                     using (SolidBrush b = new SolidBrush(DarkTheme.TextDim))
-                        g.DrawString(Hint, f, b, ClientRectangle, new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+                    using (StringFormat format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+                        g.DrawString(Hint, f, b, ClientRectangle, format);
                 }
                 base.OnPaint(e);
                 return;
@@ -367,6 +368,8 @@ namespace LANVETIA.App
             double imgY = (e.Y - _offset.Y) / _zoom;
             SetZoom(newZoom);
             _offset = new PointF((float)(e.X - imgX * _zoom), (float)(e.Y - imgY * _zoom));
+            // A pan in progress goes on from the zoomed view.
+            if (_panning) { _panStart = e.Location; _offsetStart = _offset; }
             Invalidate();
         }
 

@@ -190,7 +190,8 @@ namespace LANVETIA.App {
                 if (!string.IsNullOrEmpty(Hint))
                     using (var f = new Font("Microsoft YaHei", 12))
                     using (var b = new SolidBrush(DarkTheme.TextDim))
-                        g.DrawString(Hint, f, b, ClientRectangle, new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+                    using (var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+                        g.DrawString(Hint, f, b, ClientRectangle, format);
                 base.OnPaint(e);
                 return;
             }
@@ -384,6 +385,8 @@ namespace LANVETIA.App {
             double imgX = (e.X - _offset.X) / _zoom, imgY = (e.Y - _offset.Y) / _zoom;
             SetZoom(z);
             _offset = new PointF((float)(e.X - imgX * z), (float)(e.Y - imgY * z));
+            // A pan in progress goes on from the zoomed view.
+            if (_panning) { _panStart = e.Location; _offsetStart = _offset; }
             NotifyViewChanged();
             // The hover callback is raised again so the brush preview follows the new zoom.
             RefreshRetouchHover();

@@ -1047,6 +1047,7 @@ namespace LANVETIA.App {
         }
 
         private static string NaturalKey(string name) {
+            name = Regex.Replace(name, @"\d+", m => m.Value.PadLeft(20, '0'));
             var result = new StringBuilder();
             bool previousDigit = false;
             foreach (char c in name) {
@@ -1803,10 +1804,11 @@ namespace LANVETIA.App {
                         pins[i] = GCHandle.Alloc(bytes, GCHandleType.Pinned);
                         ptrs[i] = pins[i].AddrOfPinnedObject();
                     }
-                    if (Engine.lanvetia_job_set_stack(job, ptrs, ptrs.Length) != 0) throw new Exception("set_stack failed");
+                    int stackResult = Engine.lanvetia_job_set_stack(job, ptrs, ptrs.Length);
                     // The pins are freed right after set_stack here, unlike the batch path, which
                     // keeps them until the job is freed.
                     for (int i = 0; i < pins.Length; i++) pins[i].Free();
+                    if (stackResult != 0) throw new Exception("set_stack failed");
                     Engine.lanvetia_job_set_options(job, ref opts);
                     if (Engine.lanvetia_job_set_manual_dust(job, manualDust, manualDust.Length / 3) != 0) {
                         throw new Exception(Locales.Translate("manual_dust_invalid"));

@@ -1678,9 +1678,10 @@ namespace LANVETIA.App
                         handles[i] = GCHandle.Alloc(bytes, GCHandleType.Pinned);
                         arr[i] = handles[i].AddrOfPinnedObject();
                     }
-                    if (Engine.lanvetia_job_set_stack(job, arr, arr.Length) != 0) throw new Exception("set_stack failed");
+                    int stackResult = Engine.lanvetia_job_set_stack(job, arr, arr.Length);
                     // The path pins are released as soon as lanvetia_job_set_stack has returned.
                     foreach (var handle in handles) handle.Free();
+                    if (stackResult != 0) throw new Exception("set_stack failed");
                     Engine.lanvetia_job_set_options(job, ref opts);
                     if (Engine.lanvetia_job_set_manual_dust(job, manualDust, manualDust.Length / 3) != 0)
                         throw new Exception(Locales.Translate("manual_dust_invalid"));
