@@ -425,8 +425,8 @@ public sealed class CalibrationDialog : Form
 
     private void Apply(bool closeAfter)
     {
-        double dx = _preview.PixelDistance;
-        if (dx <= 0)
+        double pixels = _preview.PixelDistance;
+        if (pixels <= 0)
         {
             MessageBox.Show(this, "标线两端重合,请先把它们拉开。", "无法定标",
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -443,14 +443,14 @@ public sealed class CalibrationDialog : Form
         string unit = (string)_unitCombo.SelectedItem!;
         // This is the same units-per-pixel quantity that OnMagSelected multiplies back out, so a
         // saved result round-trips through a preset.
-        double dxPerPhysicalUnit = length / dx;
+        double unitsPerPixel = length / pixels;
         string magText = _magCombo.Text.Trim();
         // A blank or whitespace-only magnification text gives a null preset name.
         string? presetName = magText.Length > 0 ? magText : null;
 
         Confirmed?.Invoke(this, new CalibrationResult
         {
-            Dx = dxPerPhysicalUnit,
+            Dx = unitsPerPixel,
             Units = unit,
             PresetName = presetName,
         });
@@ -502,7 +502,7 @@ public sealed class CalibrationDialog : Form
             Margin = new Padding(0, 8, 0, 0),
             ForeColor = Color.FromArgb(51, 51, 51),
         };
-        var help_ = new Label
+        var helpMark = new Label
         {
             Text = "?",
             AutoSize = true,
@@ -512,8 +512,8 @@ public sealed class CalibrationDialog : Form
             Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold),
             Cursor = Cursors.Hand,
         };
-        _toolTips.SetToolTip(help_, help);
-        flow.Controls.AddRange(new Control[] { label, help_ });
+        _toolTips.SetToolTip(helpMark, help);
+        flow.Controls.AddRange(new Control[] { label, helpMark });
         return flow;
     }
 

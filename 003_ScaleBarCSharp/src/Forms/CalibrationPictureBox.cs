@@ -108,9 +108,9 @@ public sealed class CalibrationPictureBox : PictureBox
         {
             if (Image is null) return Math.Max(4f, FontScale * 10f);
             var vp = GetImageViewport();
-            float displayRatio = (float)vp.Width / Image.Width;          // CSS px per physical px
-            float cssPx = FontScale * 10f;
-            return Math.Max(4f, cssPx * (4f / 3f) * displayRatio);      // canvas px
+            float displayRatio = (float)vp.Width / Image.Width;          // screen px per image px
+            float fontPt = FontScale * 10f;
+            return Math.Max(4f, fontPt * (4f / 3f) * displayRatio);      // screen px
         }
     }
 

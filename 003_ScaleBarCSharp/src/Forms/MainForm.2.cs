@@ -66,16 +66,12 @@ public sealed class MainForm : Form
     private const string ModeAngle = "angle";
     private const string ModeArea = "area";
 
-    /// <summary>
-    /// Unlike Locations, Value here is the display name and Display is the hex color. The combo
-    /// building below swaps them back.
-    /// </summary>
-    private static readonly (string Value, string Display)[] ColorPresets =
+    private static readonly (string Label, string Hex)[] ColorPresets =
     {
         ("白色", "#FFFFFF"), ("黑色", "#000000"), ("红色", "#FF0000"), ("橙色", "#FFA500"), ("黄色", "#FFFF00"), ("绿色", "#008000"), ("青色", "#00FFFF"), ("蓝色", "#0000FF"), ("紫色", "#800080"), ("灰色", "#808080")
     };
 
-    private static readonly (string Value, string Display)[] BoxColorPresets =
+    private static readonly (string Label, string Hex)[] BoxColorPresets =
     {
         ("黑色", "#000000"), ("深灰", "#404040"), ("灰色", "#808080"), ("白色", "#FFFFFF"), ("深蓝", "#0A2A5A"), ("暗红", "#5A0A0A"), ("深绿", "#0A4A1A"), ("米黄", "#F5EBC8")
     };
@@ -145,7 +141,7 @@ public sealed class MainForm : Form
         MinimumSize = new Size(720, 560);
 
         var outer = new Panel { Dock = DockStyle.Fill };
-        var viewMenu = new FlowLayoutPanel
+        var toolbarFlow = new FlowLayoutPanel
         {
             Dock = DockStyle.Top,
             AutoSize = true,
@@ -170,7 +166,7 @@ public sealed class MainForm : Form
             b.AutoSizeMode = AutoSizeMode.GrowAndShrink;
             b.Dock = DockStyle.None; // flow mode managed by AutoSize
             b.Padding = new Padding(4, 4, 4, 4);
-            viewMenu.Controls.Add(b);
+            toolbarFlow.Controls.Add(b);
         }
 
         var panel = new GroupBox { Text = "参数设置", Dock = DockStyle.Fill, Padding = new Padding(10, 18, 10, 10) };
@@ -299,7 +295,7 @@ public sealed class MainForm : Form
 
         _colorCombo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 110 };
         foreach (var c in ColorPresets)
-            _colorCombo.Items.Add(new ComboOption(c.Display, c.Value));
+            _colorCombo.Items.Add(new ComboOption(c.Hex, c.Label));
         _colorCombo.SelectedIndex = 0;
         var colorPickBtn = new Button { Text = "选色", Width = 56 };
         colorPickBtn.Click += ChooseColor_Click;
@@ -308,7 +304,7 @@ public sealed class MainForm : Form
 
         _boxColorCombo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 110 };
         foreach (var c in BoxColorPresets)
-            _boxColorCombo.Items.Add(new ComboOption(c.Display, c.Value));
+            _boxColorCombo.Items.Add(new ComboOption(c.Hex, c.Label));
         _boxColorCombo.SelectedIndex = 0;
         var boxColorPickBtn = new Button { Text = "选色", Width = 56 };
         boxColorPickBtn.Click += ChooseBoxColor_Click;
@@ -352,7 +348,7 @@ public sealed class MainForm : Form
         };
 
         outer.Controls.Add(panel);
-        outer.Controls.Add(viewMenu);
+        outer.Controls.Add(toolbarFlow);
         _split.Panel1.Controls.Add(outer);
         _split.Panel2.Controls.Add(_preview);
         Controls.Add(_split);
@@ -556,8 +552,8 @@ public sealed class MainForm : Form
         _suppressLocationEvents = true;
         if (s.BarCustomPos is not null)
             SelectLocation(LocationManualValue);
-        else if (s.Location is { } loc1)
-            SelectLocation(loc1);
+        else if (s.Location is { } location)
+            SelectLocation(location);
         _suppressLocationEvents = false;
 
         // Math.Max turns an index of -1 (a combo with no selection when captured) into the first
@@ -1129,8 +1125,8 @@ public sealed class MainForm : Form
                 MeasurementPainter.DrawAll(g, _preview.Measurements,
                     p => p,
                     thickness, m => LabelForMeasurement(m),
-                    fontSize: _fontSizeTrack.Value * 200 / 72,
-                    barColor: SelectedBarColor);
+                    fontPx: _fontSizeTrack.Value * 200 / 72,
+                    labelColor: SelectedBarColor);
             }
 
             var format = ImageFormat.Png;

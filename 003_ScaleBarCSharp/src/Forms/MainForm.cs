@@ -38,11 +38,7 @@ public sealed class MainForm : Form
         (ModeAngle,         UiText.T("角度测量 (三点定角)", "Angle (3 points)")),
         (ModeArea,          UiText.T("面积测量 (多边形/圆形)", "Area (polygon or circle)")),
     ];
-    /// <summary>
-    /// Each entry is (display text, hex). The constructor deconstructs it positionally as (label,
-    /// hex), so the element names play no part.
-    /// </summary>
-    private static readonly (string Value, string Label)[] ColorPresets =
+    private static readonly (string Label, string Hex)[] ColorPresets =
     [
         (UiText.T("白色", "White"), "#FFFFFF"), (UiText.T("黑色", "Black"), "#000000"),
         (UiText.T("红色", "Red"), "#FF0000"),   (UiText.T("橙色", "Orange"), "#FFA500"),
@@ -50,7 +46,7 @@ public sealed class MainForm : Form
         (UiText.T("青色", "Cyan"), "#00FFFF"),  (UiText.T("蓝色", "Blue"), "#0000FF"),
         (UiText.T("紫色", "Purple"), "#800080"),(UiText.T("灰色", "Gray"), "#808080"),
     ];
-    private static readonly (string Value, string Label)[] BoxColorPresets =
+    private static readonly (string Label, string Hex)[] BoxColorPresets =
     [
         (UiText.T("黑色", "Black"), "#000000"),       (UiText.T("深灰", "Dark gray"), "#404040"),
         (UiText.T("灰色", "Gray"), "#808080"),        (UiText.T("白色", "White"), "#FFFFFF"),

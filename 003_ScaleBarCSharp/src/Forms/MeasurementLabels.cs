@@ -36,8 +36,8 @@ public static class MeasurementLabels
         double areaPx;
         if (m.Kind == MeasurementKind.Circle)
         {
-            double dX = p[1].X - p[0].X, dY = p[1].Y - p[0].Y;
-            areaPx = Math.PI * (dX * dX + dY * dY);
+            double rx = p[1].X - p[0].X, ry = p[1].Y - p[0].Y;
+            areaPx = Math.PI * (rx * rx + ry * ry);
         }
         else
         {

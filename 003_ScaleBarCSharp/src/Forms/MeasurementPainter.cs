@@ -64,10 +64,10 @@ public static class MeasurementPainter
 
     /// <summary>Burns every measurement into a saved image, each with its own label.</summary>
     public static void DrawAll(Graphics g, IEnumerable<Measurement> measurements, Func<PointF, PointF> map,
-        float lineScale, Func<Measurement, string> label, float fontSize, Color barColor)
+        float lineScale, Func<Measurement, string> label, float fontPx, Color labelColor)
     {
         foreach (var m in measurements)
-            Draw(g, m, map, lineScale, label(m), fontSize, barColor);
+            Draw(g, m, map, lineScale, label(m), fontPx, labelColor);
     }
 
     /// <summary>The rubber band from the last placed point to the cursor.</summary>

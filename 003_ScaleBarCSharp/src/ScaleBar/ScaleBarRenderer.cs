@@ -67,10 +67,10 @@ public static class ScaleBarRenderer
         // For a vertical bar the image axes are swapped, so the length comes from the height and
         // the thickness from the width.
         var vertical = options.Rotation == ScaleBarRotation.Vertical;
-        float tempX = imageRect.Width;
-        float tempY = imageRect.Height;
+        float extentAlong = imageRect.Width;
+        float extentAcross = imageRect.Height;
         if (vertical)
-            (tempX, tempY) = (tempY, tempX);
+            (extentAlong, extentAcross) = (extentAcross, extentAlong);
 
         double length, value;
         string units;
@@ -93,10 +93,10 @@ public static class ScaleBarRenderer
         {
             // Target length is a fraction of the image extent along the bar; CalculateBestLength
             // picks the bar value from this target, e.g. 1000 px × 0.2 gives a 200 px target.
-            double temp = Math.Abs(tempX) * options.LengthFraction;
+            double targetPx = Math.Abs(extentAlong) * options.LengthFraction;
             (length, value, units) = ScaleBarCalculator.CalculateBestLength(
                 options.Dx,
-                temp,
+                targetPx,
                 options.Units,
                 dimension);
         }
@@ -169,7 +169,7 @@ public static class ScaleBarRenderer
 
         // The scale box sits at its offset in the block, but the label rect is placed from
         // anchorRect directly.
-        var blockOrigin = new PointF(anchorRect.X + relOffset.X, anchorRect.Y + relOffset.Y);
+        var scaleOrigin = new PointF(anchorRect.X + relOffset.X, anchorRect.Y + relOffset.Y);
 
         // 5) Draw frame
         var color = ColorTranslator.FromHtml(NormalizeColor(options.Color));
@@ -194,8 +194,8 @@ public static class ScaleBarRenderer
         if (options.ScaleLoc != SidePlacement.None && scaleBox.TextRect is { } relTextRect)
         {
             var absTextRect = new RectangleF(
-                blockOrigin.X + relTextRect.X,
-                blockOrigin.Y + relTextRect.Y,
+                scaleOrigin.X + relTextRect.X,
+                scaleOrigin.Y + relTextRect.Y,
                 relTextRect.Width,
                 relTextRect.Height);
 
@@ -206,8 +206,8 @@ public static class ScaleBarRenderer
         // 7) Draw bar
         var relBarRect = scaleBox.BarRect;
         var absBarRect = new RectangleF(
-            blockOrigin.X + relBarRect.X,
-            blockOrigin.Y + relBarRect.Y,
+            scaleOrigin.X + relBarRect.X,
+            scaleOrigin.Y + relBarRect.Y,
             relBarRect.Width,
             relBarRect.Height);
 
