@@ -59,7 +59,7 @@ public sealed class MainForm : Form
 
     private static readonly (string Value, string Display)[] MeasurementModes =
     {
-        ("length", "长度标尺 (m/cm/mm/µm…)"), ("measure-length", "长度测量 (两点距离)"), ("angle", "角度测量 (三点定角)"), ("area", "面积测量 (多边形/圆形)"),
+        (ModeLength, "长度标尺 (m/cm/mm/µm…)"), (ModeMeasureLength, "长度测量 (两点距离)"), (ModeAngle, "角度测量 (三点定角)"), (ModeArea, "面积测量 (多边形/圆形)"),
     };
     private const string ModeLength = "length";
     private const string ModeMeasureLength = "measure-length";

@@ -67,7 +67,7 @@ public sealed class MainForm : Form
         public double Dx { get; init; }
         public string Unit { get; init; } = "µm";
         public int LenFrac { get; init; }
-        public string DimensionValue { get; init; } = "length";
+        public string DimensionValue { get; init; } = ModeLength;
         public int AreaShapeIndex { get; init; }
         public string Location { get; init; }
         public string Color { get; init; } = "#FFFFFF";
