@@ -355,8 +355,7 @@ public sealed class CalibrationDialog : Form
     {
         // This returns early if it is reached before the pixel-count box has been assigned.
         if (_pixelCountBox is null) return;
-        double dx = _preview.PixelDistance;
-        _pixelCountBox.Text = dx.ToString("0.000");
+        _pixelCountBox.Text = _preview.PixelDistance.ToString("0.000");
         UpdateResolution();
     }
 

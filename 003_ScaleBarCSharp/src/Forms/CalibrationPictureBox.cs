@@ -548,14 +548,13 @@ public sealed class CalibrationPictureBox : PictureBox
         {
             // An unset or null formatter draws an empty label rather than skipping the shape.
             string? label = MeasurementLabel?.Invoke(m);
-            Func<PointF, PointF> toScreen = ImageToScreen;
-            MeasurementPainter.Draw(g, m, toScreen, 1f, label ?? "", MeasurementFontPx, LabelColor);
+            MeasurementPainter.Draw(g, m, ImageToScreen, 1f, label ?? "", MeasurementFontPx, LabelColor);
             for (int i = 0; i < m.Points.Count; i++)
             {
                 // Only the grip under an active drag is highlighted, matched by reference and by
                 // point index.
                 bool active = ReferenceEquals(m, _dragMeasurement) && i == _dragPointIndex;
-                DrawHandle(g, toScreen(m.Points[i]), active);
+                DrawHandle(g, ImageToScreen(m.Points[i]), active);
             }
         }
 

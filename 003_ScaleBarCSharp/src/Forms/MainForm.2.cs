@@ -600,7 +600,7 @@ public sealed class MainForm : Form
         // Scale the 96-DPI design width to this monitor. At 144 DPI: desired = 300 * 144 / 96 =
         // 450 and the minimum is 180 * 144 / 96 = 270. The maximum is whatever width remains after
         // the splitter and the scaled Panel2 minimum.
-        int desired = (int)Math.Round((double)(DesignSplitterDistance * dpi / 96f));
+        int desired = (int)Math.Round(DesignSplitterDistance * dpi / 96f);
         int minDistance = 180 * dpi / 96;
         int maxDistance = ClientSize.Width - _split.SplitterWidth - _split.Panel2MinSize * dpi / 96;
         int clamped = Math.Max(minDistance, Math.Min(desired, maxDistance));
@@ -708,8 +708,7 @@ public sealed class MainForm : Form
             },
         };
 
-        var lbl = MakeLabel(labelText);
-        table.Controls.Add(lbl, 0, 0);
+        table.Controls.Add(MakeLabel(labelText), 0, 0);
         table.Controls.Add(control, 1, 0);
         return table;
     }
@@ -731,14 +730,13 @@ public sealed class MainForm : Form
         // ComboOption items and has a selection from construction on.
         string mode = ((ComboOption)_dimensionCombo.SelectedItem!).Value;
         _areaShapeRow.Visible = mode == ModeArea;
-        MeasurementTool tool = mode switch
+        _preview.Tool = mode switch
         {
             ModeMeasureLength => MeasurementTool.Distance,
             ModeAngle => MeasurementTool.Angle,
             ModeArea => _areaShapeCombo.SelectedIndex == 1 ? MeasurementTool.Circle : MeasurementTool.Polygon,
             _ => MeasurementTool.None,
         };
-        _preview.Tool = tool;
         // The measuring modes keep the loupe on; the plain scale-bar mode does not.
         bool loupeOn = mode != ModeLength;
         if (_preview.LoupeAlwaysOn != loupeOn)
@@ -840,8 +838,7 @@ public sealed class MainForm : Form
     private void DeletePreset_Click(object? sender, EventArgs e)
     {
         if (_presetCombo.SelectedIndex <= 0) return;
-        var item = _presetCombo.SelectedItem;
-        if (item is not CalibrationPreset preset) return;
+        if (_presetCombo.SelectedItem is not CalibrationPreset preset) return;
         if (MessageBox.Show(this, $"确定删除预设 \"{preset.Name}\" 吗?", "删除预设",
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
         {
@@ -1109,9 +1106,8 @@ public sealed class MainForm : Form
 
         try
         {
-            var options = BuildOptions();
             // 200dpi output.
-            using var result = ScaleBarRenderer.Render(_image, options, 200f);
+            using var result = ScaleBarRenderer.Render(_image, BuildOptions(), 200f);
 
             // Overlay interactive measurements (distance/angle/area) onto the saved image.
             if (_preview.Measurements.Count > 0)
@@ -1150,15 +1146,13 @@ public sealed class MainForm : Form
 
     private ScaleBarOptions BuildOptions()
     {
-        double dx = _currentDx;
         // The track values are whole percent. A value of 25 gives a bar 0.25 of the image width,
         // and the clamp keeps this within the track's 5..60 range.
         double frac = _lenFracTrack.Value / 100.0;
-        double boxAlpha = _boxAlphaTrack.Value / 100.0;
 
         return new ScaleBarOptions
         {
-            Dx = dx,
+            Dx = _currentDx,
             Units = (string)_unitCombo.SelectedItem!,
             Dimension = "si-length",
             LengthFraction = Clamp(frac, 0.05, 0.6),
@@ -1166,7 +1160,7 @@ public sealed class MainForm : Form
             CustomPosition = _customBarPos,
             Color = ((ComboOption)_colorCombo.SelectedItem!).Value,
             BoxColor = ((ComboOption)_boxColorCombo.SelectedItem!).Value,
-            BoxAlpha = boxAlpha,
+            BoxAlpha = _boxAlphaTrack.Value / 100.0,
             WidthFraction = 0.02,
             Pad = 0.4,
             BorderPad = 0.3,
@@ -1201,8 +1195,7 @@ public sealed class MainForm : Form
     {
         get
         {
-            var opt = (ComboOption)_locationCombo.SelectedItem!;
-            return opt.Value;
+            return ((ComboOption)_locationCombo.SelectedItem!).Value;
         }
     }
 

@@ -445,7 +445,6 @@ public sealed class MainForm : Form
     /// </summary>
     public MainForm.Snapshot CaptureSnapshot()
     {
-        var loupe = _preview.LoupeFactor;
         // A location is restored only when a DPI change supplied a suggested rectangle. Otherwise
         // the new form uses its default start position.
         var restoreLocation = _dpiSuggested.IsEmpty ? (Point?)null : _dpiSuggested.Location;
@@ -465,7 +464,7 @@ public sealed class MainForm : Form
             BoxAlpha = _boxAlphaTrack.Value,
             FontSize = _fontSizeTrack.Value,
             Measurements = new List<Measurement>(_preview.Measurements),
-            LoupeFactor = loupe,
+            LoupeFactor = _preview.LoupeFactor,
             LoupeGrid = _preview.LoupePixelGrid,
             RestoreLocation = restoreLocation,
         };
@@ -641,8 +640,7 @@ public sealed class MainForm : Form
             ColumnStyles = { new ColumnStyle(SizeType.AutoSize), new ColumnStyle(SizeType.Percent, 100) },
             RowStyles = { new RowStyle(SizeType.AutoSize) },
         };
-        var label = MakeLabel(labelText);
-        row.Controls.Add(label, 0, 0);
+        row.Controls.Add(MakeLabel(labelText), 0, 0);
         row.Controls.Add(control, 1, 0);
         return row;
     }
@@ -792,8 +790,7 @@ public sealed class MainForm : Form
         {
             return;
         }
-        var item = _presetCombo.SelectedItem;
-        if (item is not CalibrationPreset preset) return;
+        if (_presetCombo.SelectedItem is not CalibrationPreset preset) return;
         if (MessageBox.Show(this, UiText.T($"确定删除预设 \"{preset.Name}\" 吗?", $"Delete preset \"{preset.Name}\"?"),
                 UiText.T("删除预设", "Delete preset"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
 
@@ -1067,8 +1064,7 @@ public sealed class MainForm : Form
 
         try
         {
-            var renderOpts = BuildOptions();
-            using var output = ScaleBarRenderer.Render(_image, renderOpts, 200f);
+            using var output = ScaleBarRenderer.Render(_image, BuildOptions(), 200f);
             // Measurement strokes scale with output size: one step per 1000 pixels of the longer
             // side, never below 1. A 4000×3000 output gives 4, and 800×600 gives 1.
             if (_preview.Measurements.Count > 0)
@@ -1112,13 +1108,12 @@ public sealed class MainForm : Form
 
     private ScaleBarOptions BuildOptions()
     {
-        var dx = _currentDx;
         // The track runs 5–60 percent, which becomes 0.05–0.6. For example, 25 gives a bar a
         // quarter of the image width.
         var frac = _lenFracTrack.Value / 100.0;
-        var opts = new ScaleBarOptions
+        return new ScaleBarOptions
         {
-            Dx = dx,
+            Dx = _currentDx,
             Units = (string)_unitCombo.SelectedItem,
             Dimension = "si-length",
             LengthFraction = MathEx.Clamp(frac, 0.05, 0.6),
@@ -1135,7 +1130,6 @@ public sealed class MainForm : Form
             FontSize = _fontSizeTrack.Value,
             FontFamily = "Microsoft YaHei UI",
         };
-        return opts;
     }
 
     /// <summary>

@@ -80,10 +80,9 @@ public static class ScaleBarRenderer
             value = options.FixedValue.Value;
             // A fixed value is given in FixedUnits (or the base units when those are null) and is
             // converted into a pixel length here.
-            length = value;
             units = options.FixedUnits ?? options.Units;
             length = ScaleBarCalculator.CalculateExactLength(
-                length,
+                value,
                 units,
                 options.Units,
                 options.Dx,
