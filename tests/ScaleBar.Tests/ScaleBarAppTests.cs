@@ -38,7 +38,7 @@ public sealed class ScaleBarAppTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    // Job 16: start with an image and a language, then drop another image.
+    // Start with an image and a language, then drop another image.
     [Fact]
     public void StartsWithImageAndLanguage_AndOpensADroppedImage()
     {
@@ -64,7 +64,7 @@ public sealed class ScaleBarAppTests : IDisposable
         Assert.Equal(new Size(300, 200), Field<Bitmap>(form, "_image").Size);
     }
 
-    // Job 16: a DPI change closes the window and Program reopens it with the same state.
+    // A DPI change closes the window and Program reopens it with the same state.
     [Fact]
     public void DpiChangeReopensTheWindowWithItsImage()
     {
@@ -104,7 +104,7 @@ public sealed class ScaleBarAppTests : IDisposable
         Assert.Equal(new Point(120, 60), second.Location);
     }
 
-    // Job 17: the bar's value and length for the pixel size, its unit, position and colour.
+    // The bar's value and length for the pixel size, its unit, position and colour.
     [Fact]
     public void ScaleBarShowsANiceLengthAndFollowsUnitPositionAndColour()
     {
@@ -142,7 +142,7 @@ public sealed class ScaleBarAppTests : IDisposable
         Assert.DoesNotContain(red, p => p.X < barLeft);
     }
 
-    // Job 18: calibration to a pixel size, and a preset saved, applied and deleted.
+    // Calibration to a pixel size, and a preset saved, applied and deleted.
     [Fact]
     public void CalibrationSetsThePixelSize_AndPresetsAreSavedAppliedAndDeleted()
     {
@@ -167,7 +167,7 @@ public sealed class ScaleBarAppTests : IDisposable
         Assert.Equal(("0.5", "10x"), (dx.Text, presets.Text));
 
         Call(form, "SetDx", 3.0, "mm");
-        Answer(f => { All(f).OfType<TextBox>().Single().Text = "20x"; ((Button)f.AcceptButton).PerformClick(); });
+        Answer(f => { All(f).OfType<TextBox>().Single().Text = "20x"; f.AcceptButton.PerformClick(); });
         Call(form, "SavePreset_Click", form, EventArgs.Empty);
         Assert.Equal(new[] { "10x 0.5 µm", "20x 3 mm" }, PresetStore.Load().Select(p => $"{p} {p.Dx} {p.Units}"));
 
@@ -179,7 +179,7 @@ public sealed class ScaleBarAppTests : IDisposable
         Assert.Equal(2, presets.Items.Count);
     }
 
-    // Job 19: distance, angle, polygon and circle area placed by clicks, then cleared.
+    // Distance, angle, polygon and circle area placed by clicks, then cleared.
     [Fact]
     public void MeasuresDistanceAngleAndAreas_ThenClears()
     {
@@ -207,7 +207,7 @@ public sealed class ScaleBarAppTests : IDisposable
         Assert.Empty(preview.Measurements);
     }
 
-    // Job 20: rotate right, flip and rotate left move the pixels and the points alike.
+    // Rotate right, flip and rotate left move the pixels and the points alike.
     [Fact]
     public void RotateAndFlipMoveThePointsWithThePixels()
     {
@@ -230,7 +230,7 @@ public sealed class ScaleBarAppTests : IDisposable
         }
     }
 
-    // Job 21: the saved image (TIFF here) carries the bar and the measurements.
+    // The saved image (TIFF here) carries the bar and the measurements.
     [Fact]
     public void SavedImageCarriesTheBarAndTheMeasurements()
     {
