@@ -510,7 +510,6 @@ public sealed class CalibrationPictureBox : PictureBox
         PointF p1 = ImageToScreen(_endPoint1);
         PointF p2 = ImageToScreen(_endPoint2);
 
-        // The prompt text is shown to users as is.
         DrawHintBanner(g, "拖拽两端圆点对齐待测物体的首尾,然后在下方输入实际长度");
 
         // Black base under the yellow so the line stays legible on bright backgrounds
