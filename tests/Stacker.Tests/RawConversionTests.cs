@@ -30,8 +30,8 @@ public class RawConversionTests : IDisposable
             for (int y = 0; y < size; y++) for (int x = 0; x < size; x++) w.Write((ushort)(new[] { 3000, 2000, 2000, 1000 }[y % 2 * 2 + x % 2] + x * 10));
         }
     }
-    private ConversionSettings Settings(string format) { return new ConversionSettings { G = RawTherapeeConverter.a(), g = Path.Combine(root, "raw"), H = Path.Combine(root, "out"), h = format }; }
-    private static int[] Counts(ConversionResult r) { return new[] { r.n, r.O, r.o, r.P, r.p }; }
+    private ConversionSettings Settings(string format) { return new ConversionSettings { Program = RawTherapeeConverter.FindConverter(), Source = Path.Combine(root, "raw"), Destination = Path.Combine(root, "out"), Format = format }; }
+    private static int[] Counts(ConversionResult r) { return new[] { r.Total, r.Done, r.Converted, r.Failed, r.Skipped }; }
     private sealed class Reports : IProgress<ConversionProgress>
     {
         public readonly List<ConversionProgress> All = new List<ConversionProgress>(); public Action Then = () => { };
@@ -42,17 +42,17 @@ public class RawConversionTests : IDisposable
     public void ConvertsTheRawFilesOfTheFolderAndRemembersTheSettings()
     {
         Dng(Raw("shot.dng")); File.WriteAllText(Raw("notes.txt"), "not a RAW file");
-        ConversionSettings settings = Settings("tif"); settings.K = true;
-        Assert.Equal("/usr/bin/rawtherapee-cli", settings.G);
-        RawTherapeeConverter.A(settings); settings.a(Path.Combine(root, "settings.json"));
+        ConversionSettings settings = Settings("tif"); settings.OpenWhenDone = true;
+        Assert.Equal("/usr/bin/rawtherapee-cli", settings.Program);
+        RawTherapeeConverter.Validate(settings); settings.Save(Path.Combine(root, "settings.json"));
         var reports = new Reports();
-        ConversionResult result = RawTherapeeConverter.A(settings, reports, CancellationToken.None);
-        Assert.Equal(new[] { 1, 1, 1, 0, 0 }, Counts(result)); Assert.False(result.Q); Assert.Empty(result.q);
+        ConversionResult result = RawTherapeeConverter.ConvertFolder(settings, reports, CancellationToken.None);
+        Assert.Equal(new[] { 1, 1, 1, 0, 0 }, Counts(result)); Assert.False(result.Stopped); Assert.Empty(result.Errors);
         Assert.Equal(new[] { Out("shot.tif") }, Directory.GetFiles(Out()));
         Assert.Equal(new byte[] { 0x49, 0x49, 42, 0 }, File.ReadAllBytes(Out("shot.tif")).Take(4));
-        Assert.Equal(Raw("shot.dng"), reports.All[0].N); Assert.Equal(new[] { 1, 1, 1 }, new[] { reports.All.Last().k, reports.All.Last().L, reports.All.Last().l });
-        ConversionSettings loaded = ConversionSettings.A(Path.Combine(root, "settings.json"));
-        Assert.Equal(new object[] { settings.G, settings.g, settings.H, "tif", false, false, true }, new object[] { loaded.G, loaded.g, loaded.H, loaded.h, loaded.i, loaded.J, loaded.K });
+        Assert.Equal(Raw("shot.dng"), reports.All[0].CurrentFile); Assert.Equal(new[] { 1, 1, 1 }, new[] { reports.All.Last().Total, reports.All.Last().Done, reports.All.Last().Converted });
+        ConversionSettings loaded = ConversionSettings.Load(Path.Combine(root, "settings.json"));
+        Assert.Equal(new object[] { settings.Program, settings.Source, settings.Destination, "tif", false, false, true }, new object[] { loaded.Program, loaded.Source, loaded.Destination, loaded.Format, loaded.Recursive, loaded.Rename, loaded.OpenWhenDone });
     }
 
     [Fact]
@@ -61,25 +61,25 @@ public class RawConversionTests : IDisposable
         Dng(Raw("a.dng")); Dng(Raw("sub", "b.dng")); File.WriteAllText(Raw("sub", "bad.nef"), "broken");
         Directory.CreateDirectory(Out()); File.WriteAllText(Out("a.png"), "old");
         ConversionSettings settings = Settings("png");
-        Assert.Equal(new[] { 1, 1, 0, 0, 1 }, Counts(RawTherapeeConverter.A(settings, null, CancellationToken.None)));
+        Assert.Equal(new[] { 1, 1, 0, 0, 1 }, Counts(RawTherapeeConverter.ConvertFolder(settings, null, CancellationToken.None)));
         Assert.Equal(new[] { Out("a.png") }, Directory.GetFileSystemEntries(Out()));
-        settings.i = settings.J = true;
-        ConversionResult result = RawTherapeeConverter.A(settings, null, CancellationToken.None);
-        Assert.Equal(new[] { 3, 3, 2, 1, 0 }, Counts(result)); Assert.False(result.Q);
+        settings.Recursive = settings.Rename = true;
+        ConversionResult result = RawTherapeeConverter.ConvertFolder(settings, null, CancellationToken.None);
+        Assert.Equal(new[] { 3, 3, 2, 1, 0 }, Counts(result)); Assert.False(result.Stopped);
         Assert.Equal("old", File.ReadAllText(Out("a.png")));
         Assert.True(File.Exists(Out("a_2.png")) && File.Exists(Out("sub", "b.png")));
-        Assert.StartsWith(Raw("sub", "bad.nef"), Assert.Single(result.q));
+        Assert.StartsWith(Raw("sub", "bad.nef"), Assert.Single(result.Errors));
     }
 
     [Fact]
     public void AMissingOrWrongConverterIsRefused()
     {
         Directory.CreateDirectory(Raw());
-        Assert.Throws<FileNotFoundException>(() => RawTherapeeConverter.A(Path.Combine(root, "rawtherapee-cli")));
-        Assert.Throws<ArgumentException>(() => RawTherapeeConverter.A("/bin/sh"));
-        Assert.Equal("/usr/bin/rawtherapee-cli", RawTherapeeConverter.A("/usr/bin/rawtherapee"));
-        ConversionSettings settings = Settings("tif"); settings.G = Path.Combine(root, "RawTherapee", "rawtherapee-cli");
-        Assert.Throws<FileNotFoundException>(() => RawTherapeeConverter.A(settings));
+        Assert.Throws<FileNotFoundException>(() => RawTherapeeConverter.ResolveConverter(Path.Combine(root, "rawtherapee-cli")));
+        Assert.Throws<ArgumentException>(() => RawTherapeeConverter.ResolveConverter("/bin/sh"));
+        Assert.Equal("/usr/bin/rawtherapee-cli", RawTherapeeConverter.ResolveConverter("/usr/bin/rawtherapee"));
+        ConversionSettings settings = Settings("tif"); settings.Program = Path.Combine(root, "RawTherapee", "rawtherapee-cli");
+        Assert.Throws<FileNotFoundException>(() => RawTherapeeConverter.Validate(settings));
     }
 
     [Fact]
@@ -89,12 +89,12 @@ public class RawConversionTests : IDisposable
         // A converter that writes its output and then hangs; the job must kill it rather than wait.
         string slow = Path.Combine(root, "bin", "rawtherapee-cli"); Directory.CreateDirectory(Path.GetDirectoryName(slow));
         File.WriteAllText(slow, "#!/bin/sh\necho partial > \"$2\"\nexec sleep 60\n"); Process.Start("chmod", "+x " + slow).WaitForExit();
-        ConversionSettings settings = Settings("jpg"); settings.G = slow;
+        ConversionSettings settings = Settings("jpg"); settings.Program = slow;
         var stop = new CancellationTokenSource(); var reports = new Reports { Then = () => stop.CancelAfter(500) };
         Stopwatch clock = Stopwatch.StartNew();
-        ConversionResult result = RawTherapeeConverter.A(settings, reports, stop.Token);
+        ConversionResult result = RawTherapeeConverter.ConvertFolder(settings, reports, stop.Token);
         Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20));
-        Assert.True(result.Q); Assert.Equal(new[] { 2, 0, 0, 0, 0 }, Counts(result));
+        Assert.True(result.Stopped); Assert.Equal(new[] { 2, 0, 0, 0, 0 }, Counts(result));
         Assert.Empty(Directory.GetFiles(Out()));
     }
 }

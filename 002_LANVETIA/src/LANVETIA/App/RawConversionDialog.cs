@@ -26,7 +26,7 @@ namespace LANVETIA.App
         private string resultDirectory = "", errors = "";
         private bool closeAfterStop;
 
-        private static string T(string zh, string en) { return RawTherapeeConverter.A(zh, en); }
+        private static string T(string zh, string en) { return RawTherapeeConverter.T(zh, en); }
 
         public RawConversionDialog()
         {
@@ -34,10 +34,10 @@ namespace LANVETIA.App
             ClientSize = new Size(760, 700); MinimumSize = new Size(540, 480);
             var scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(20) };
             fields = Table(1); scroll.Controls.Add(fields);
-            var source2 = new LinkLabel { Text = T("RawTherapee 程序", "RawTherapee program"), AutoSize = true, Dock = DockStyle.Fill, Margin = new Padding(0, 4, 0, 6), LinkColor = DarkTheme.IsLight ? DarkTheme.PrimaryBlue : Color.FromArgb(102, 178, 255), ActiveLinkColor = DarkTheme.IsLight ? DarkTheme.PrimaryBlue : Color.FromArgb(102, 178, 255) };
-            source2.Links.Clear(); source2.Links.Add(0, "RawTherapee".Length, "https://rawtherapee.com/");
-            source2.LinkClicked += (s, e) => { try { Process.Start(new ProcessStartInfo((string)e.Link.LinkData) { UseShellExecute = true }); } catch (Exception x) { Error(x); } };
-            Row(fields, source2); Row(fields, PathRow(program, BrowseProgram, true)); Row(fields, found);
+            var programLink = new LinkLabel { Text = T("RawTherapee 程序", "RawTherapee program"), AutoSize = true, Dock = DockStyle.Fill, Margin = new Padding(0, 4, 0, 6), LinkColor = DarkTheme.IsLight ? DarkTheme.PrimaryBlue : Color.FromArgb(102, 178, 255), ActiveLinkColor = DarkTheme.IsLight ? DarkTheme.PrimaryBlue : Color.FromArgb(102, 178, 255) };
+            programLink.Links.Clear(); programLink.Links.Add(0, "RawTherapee".Length, "https://rawtherapee.com/");
+            programLink.LinkClicked += (s, e) => { try { Process.Start(new ProcessStartInfo((string)e.Link.LinkData) { UseShellExecute = true }); } catch (Exception x) { Error(x); } };
+            Row(fields, programLink); Row(fields, PathRow(program, BrowseProgram, true)); Row(fields, found);
             Row(fields, Label(T("RAW 文件目录", "RAW folder"))); Row(fields, PathRow(source, () => BrowseFolder(source))); recursive.Text = T("包含子文件夹", "Include subfolders"); recursive.Margin = new Padding(0, 5, 0, 14); Row(fields, recursive);
             Row(fields, Label(T("输出目录", "Output folder"))); Row(fields, PathRow(destination, () => BrowseFolder(destination)));
             var options = Table(2); options.Margin = new Padding(0, 14, 0, 12);
@@ -72,15 +72,15 @@ namespace LANVETIA.App
             run.Click += async (s, e) => await StartConversion();
             details.Click += (s, e) => ShowErrors(); program.TextChanged += (s, e) => RefreshProgram();
 
-            var remembered = ConversionSettings.A(null);
-            program.Text = remembered.G; source.Text = remembered.g; destination.Text = remembered.H; profile.Text = remembered.I;
-            recursive.Checked = remembered.i; autoOpen.Checked = remembered.K;
+            var remembered = ConversionSettings.Load(null);
+            program.Text = remembered.Program; source.Text = remembered.Source; destination.Text = remembered.Destination; profile.Text = remembered.Profile;
+            recursive.Checked = remembered.Recursive; autoOpen.Checked = remembered.OpenWhenDone;
             // Any stored format other than png or jpg falls back to TIFF, the first entry.
-            format.SelectedIndex = remembered.h == "png" ? 1 : remembered.h == "jpg" ? 2 : 0;
-            conflict.SelectedIndex = remembered.J ? 1 : 0; preset.SelectedIndex = remembered.j ? 1 : 0;
+            format.SelectedIndex = remembered.Format == "png" ? 1 : remembered.Format == "jpg" ? 2 : 0;
+            conflict.SelectedIndex = remembered.Rename ? 1 : 0; preset.SelectedIndex = remembered.CustomProfile ? 1 : 0;
             // When no program is remembered, auto-detection fills the box; TextChanged then
             // refreshes the found label.
-            if (string.IsNullOrWhiteSpace(program.Text)) program.Text = RawTherapeeConverter.a();
+            if (string.IsNullOrWhiteSpace(program.Text)) program.Text = RawTherapeeConverter.FindConverter();
             status.Text = T("就绪", "Ready");
             current.Text = T("选择目录后点击“开始转换”。", "Choose folders, then start conversion.");
             // RefreshProgram is called here explicitly because the remembered text may have been
@@ -97,18 +97,18 @@ namespace LANVETIA.App
 
         private ConversionSettings Settings()
         {
-            return new ConversionSettings { G = program.Text.Trim(), g = source.Text.Trim(), H = destination.Text.Trim(), h = format.SelectedIndex == 1 ? "png" : format.SelectedIndex == 2 ? "jpg" : "tif", i = recursive.Checked, J = conflict.SelectedIndex == 1, j = preset.SelectedIndex == 1, I = profile.Text.Trim(), K = autoOpen.Checked };
+            return new ConversionSettings { Program = program.Text.Trim(), Source = source.Text.Trim(), Destination = destination.Text.Trim(), Format = format.SelectedIndex == 1 ? "png" : format.SelectedIndex == 2 ? "jpg" : "tif", Recursive = recursive.Checked, Rename = conflict.SelectedIndex == 1, CustomProfile = preset.SelectedIndex == 1, Profile = profile.Text.Trim(), OpenWhenDone = autoOpen.Checked };
         }
         private void RefreshProgram()
         {
             // A converter path that fails validation throws, and the exception alone switches the
             // label to the hint text.
-            try { RawTherapeeConverter.A(program.Text); found.Text = T("已找到转换程序 · 设置自动记住", "Converter found · settings are remembered"); }
+            try { RawTherapeeConverter.ResolveConverter(program.Text); found.Text = T("已找到转换程序 · 设置自动记住", "Converter found · settings are remembered"); }
             catch (Exception) { found.Text = T("请选择 RawTherapee 安装位置，或点击自动查找。", "Select the RawTherapee installation or use Auto-detect."); }
         }
         private void Detect()
         {
-            string path = RawTherapeeConverter.a();
+            string path = RawTherapeeConverter.FindConverter();
             // An empty result from auto-detection means nothing was found, so the current path is
             // kept.
             if (path.Length > 0) program.Text = path; else MessageBox.Show(this, T("未在常用目录找到 RawTherapee，请手动浏览定位。", "RawTherapee was not found in common locations. Please browse to it."), Text);
@@ -116,7 +116,7 @@ namespace LANVETIA.App
         private void BrowseProgram()
         {
             using (OpenFileDialog dialog = new OpenFileDialog { Filter = "RawTherapee|rawtherapee-cli.exe;rawtherapee.exe", CheckFileExists = true })
-                if (dialog.ShowDialog(this) == DialogResult.OK) try { program.Text = RawTherapeeConverter.A(dialog.FileName); } catch (Exception x) { Error(x); }
+                if (dialog.ShowDialog(this) == DialogResult.OK) try { program.Text = RawTherapeeConverter.ResolveConverter(dialog.FileName); } catch (Exception x) { Error(x); }
         }
         private void BrowseProfile()
         {
@@ -133,7 +133,7 @@ namespace LANVETIA.App
         /// Only a folder that exists is opened; any failure to start Explorer is shown as a warning
         /// instead of being thrown.
         /// </summary>
-        private void OpenOutput() { try { if (Directory.Exists(resultDirectory)) Process.Start(new ProcessStartInfo("explorer.exe", RawTherapeeConverter.a(resultDirectory)) { UseShellExecute = true }); } catch (Exception x) { Error(x); } }
+        private void OpenOutput() { try { if (Directory.Exists(resultDirectory)) Process.Start(new ProcessStartInfo("explorer.exe", RawTherapeeConverter.QuoteArgument(resultDirectory)) { UseShellExecute = true }); } catch (Exception x) { Error(x); } }
         private void Stop()
         {
             // Stop does nothing when no run is active, so a close request while idle has no side
@@ -149,12 +149,12 @@ namespace LANVETIA.App
             ConversionSettings settings = Settings();
             // Settings are checked and saved before the run starts, so an invalid path stops here
             // with a message; the program path is written back because the check may normalise it.
-            try { RawTherapeeConverter.A(settings); settings.a(null); program.Text = settings.G; }
+            try { RawTherapeeConverter.Validate(settings); settings.Save(null); program.Text = settings.Program; }
             catch (Exception e) { Error(e); return; }
             // The whole settings table is disabled so no setting can change while the run uses its
             // captured copy.
             running = true; fields.Enabled = run.Enabled = false; stop.Enabled = true; open.Enabled = false;
-            details.Visible = false; resultDirectory = settings.H; errors = ""; counts.Text = ""; current.Text = ""; progress.Value = 0;
+            details.Visible = false; resultDirectory = settings.Destination; errors = ""; counts.Text = ""; current.Text = ""; progress.Value = 0;
             // Marquee style shows activity while the file count is still unknown; the first
             // progress report switches the bar back to continuous.
             progress.Style = ProgressBarStyle.Marquee; status.Text = T("正在扫描 RAW 文件…", "Scanning RAW files…");
@@ -169,30 +169,30 @@ namespace LANVETIA.App
                 if (!running || cancellation != activeCancellation) return;
                 // Maximum is kept at least 1 and Value is clamped to it, so a total of zero or a
                 // count past the total cannot throw out of range.
-                progress.Style = ProgressBarStyle.Continuous; progress.Maximum = Math.Max(1, value.k); progress.Value = Math.Min(value.L, progress.Maximum);
+                progress.Style = ProgressBarStyle.Continuous; progress.Maximum = Math.Max(1, value.Total); progress.Value = Math.Min(value.Done, progress.Maximum);
                 // Once stop has been requested the "Stopping…" text set by Stop is kept, while
                 // counts and progress still update.
-                if (!activeCancellation.IsCancellationRequested) status.Text = T("正在转换", "Converting") + " · " + value.L + " / " + value.k;
-                if (value.N.Length > 0) current.Text = Path.GetFileName(value.N);
-                counts.Text = Summary(value.l, value.M, value.m); open.Enabled = Directory.Exists(resultDirectory);
+                if (!activeCancellation.IsCancellationRequested) status.Text = T("正在转换", "Converting") + " · " + value.Done + " / " + value.Total;
+                if (value.CurrentFile.Length > 0) current.Text = Path.GetFileName(value.CurrentFile);
+                counts.Text = Summary(value.Converted, value.Failed, value.Skipped); open.Enabled = Directory.Exists(resultDirectory);
             });
             try
             {
                 // The conversion runs on a pool thread so the dialog keeps responding; the token
                 // is read once here, before finally disposes the source.
-                ConversionResult result = await Task.Run(() => RawTherapeeConverter.A(settings, updates, cancellation.Token));
+                ConversionResult result = await Task.Run(() => RawTherapeeConverter.ConvertFolder(settings, updates, cancellation.Token));
                 // A stopped run is reported as stopped even if some files failed.
-                status.Text = result.Q ? T("已停止", "Stopped") : result.P > 0 ? T("转换结束，部分文件失败", "Finished with errors") : T("转换完成", "Conversion complete");
+                status.Text = result.Stopped ? T("已停止", "Stopped") : result.Failed > 0 ? T("转换结束，部分文件失败", "Finished with errors") : T("转换完成", "Conversion complete");
                 // The final result sets the bar again because a run may end before any progress
                 // report arrives, leaving the bar in marquee mode.
-                progress.Style = ProgressBarStyle.Continuous; progress.Maximum = Math.Max(1, result.n); progress.Value = Math.Min(result.O, progress.Maximum);
-                counts.Text = Summary(result.o, result.P, result.p); current.Text = "";
+                progress.Style = ProgressBarStyle.Continuous; progress.Maximum = Math.Max(1, result.Total); progress.Value = Math.Min(result.Done, progress.Maximum);
+                counts.Text = Summary(result.Converted, result.Failed, result.Skipped); current.Text = "";
                 // Each error message is separated by a blank line in the details dialog; the
                 // button stays hidden when there are no errors.
-                errors = string.Join(Environment.NewLine + Environment.NewLine, result.q); details.Visible = errors.Length > 0;
+                errors = string.Join(Environment.NewLine + Environment.NewLine, result.Errors); details.Visible = errors.Length > 0;
                 // The output folder opens automatically only for a run that was not stopped and
                 // produced at least one file.
-                if (!result.Q && result.o > 0 && settings.K) OpenOutput();
+                if (!result.Stopped && result.Converted > 0 && settings.OpenWhenDone) OpenOutput();
             }
             catch (Exception e) { status.Text = T("转换未完成", "Conversion did not finish"); errors = e.ToString(); details.Visible = true; if (!closeAfterStop) Error(e); }
             finally { running = false; cancellation.Dispose(); cancellation = null; fields.Enabled = run.Enabled = true; stop.Enabled = false; progress.Style = ProgressBarStyle.Continuous; open.Enabled = Directory.Exists(resultDirectory); if (closeAfterStop) Close(); }
@@ -209,7 +209,7 @@ namespace LANVETIA.App
             if (running) { e.Cancel = true; closeAfterStop = true; Stop(); return; }
             // Settings are saved on every close; a save failure is shown only for a direct close,
             // not for the deferred close that follows a stop.
-            try { Settings().a(null); } catch (Exception x) { if (!closeAfterStop) Error(x); }
+            try { Settings().Save(null); } catch (Exception x) { if (!closeAfterStop) Error(x); }
         }
         internal static Form CreateErrorDialog(string errors)
         {
@@ -239,7 +239,7 @@ namespace LANVETIA.App
             table.Controls.Add(control, 0, row); table.SetColumnSpan(control, table.ColumnCount);
         }
         private static Label Label(string text) { Label label = Caption(); label.Text = text; return label; }
-        private Panel PathRow(TextBox text, Action browse, bool detect = false)
+        private Panel PathRow(TextBox box, Action browse, bool detect = false)
         {
             // The text box takes the remaining width and the buttons size to their content; the
             // default equal-percent styles from Table are replaced.
@@ -247,7 +247,7 @@ namespace LANVETIA.App
             row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             row.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             if (detect) row.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            text.Anchor = AnchorStyles.Left | AnchorStyles.Right; text.Margin = new Padding(0, 5, 8, 5); row.Controls.Add(text, 0, 0);
+            box.Anchor = AnchorStyles.Left | AnchorStyles.Right; box.Margin = new Padding(0, 5, 8, 5); row.Controls.Add(box, 0, 0);
             Button button = Button(T("浏览…", "Browse…")); button.Click += (s, e) => browse(); row.Controls.Add(button, 1, 0);
             if (detect) { Button find = Button(T("自动查找", "Auto-detect")); find.Click += (s, e) => Detect(); row.Controls.Add(find, 2, 0); }
             // The table is wrapped in a panel so the whole row can be shown or hidden as one

@@ -15,10 +15,10 @@ namespace LANVETIA.App
         private static readonly string Exe = "rawtherapee-cli" + (Environment.OSVersion.Platform == PlatformID.Win32NT ? ".exe" : "");
         private static readonly HashSet<string> RawExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { ".3fr", ".ari", ".arw", ".bay", ".cap", ".cr2", ".cr3", ".crw", ".dcr", ".dcs", ".dng", ".erf", ".fff", ".iiq", ".kdc", ".mef", ".mos", ".mrw", ".nef", ".nrw", ".orf", ".pef", ".raf", ".raw", ".rw2", ".rwl", ".sr2", ".srf", ".srw", ".x3f" };
 
-        internal static string A(string zh, string en) { return Locales.Lang == "en" ? en : zh; }
+        internal static string T(string zh, string en) { return Locales.Lang == "en" ? en : zh; }
 
         /// <summary>The first usable converter in the usual install folders and on PATH, or "".</summary>
-        internal static string a()
+        internal static string FindConverter()
         {
             var folders = new List<string>();
             foreach (string root in new[] { Environment.GetEnvironmentVariable("ProgramW6432"), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) })
@@ -28,34 +28,34 @@ namespace LANVETIA.App
                 if (Directory.Exists(home)) { folders.AddRange(Directory.GetDirectories(home).OrderByDescending(d => d, StringComparer.OrdinalIgnoreCase)); folders.Add(home); }
             }
             folders.AddRange((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)); folders.Add("/usr/bin");
-            foreach (string folder in folders) try { if (folder.Trim().Length > 0) return A(Path.Combine(folder.Trim(), Exe)); } catch (Exception) { }
+            foreach (string folder in folders) try { if (folder.Trim().Length > 0) return ResolveConverter(Path.Combine(folder.Trim(), Exe)); } catch (Exception) { }
             return "";
         }
 
         /// <summary>The full path of the converter; the GUI program leads to the converter beside it. Throws when unusable.</summary>
-        internal static string A(string program)
+        internal static string ResolveConverter(string program)
         {
             string path = (program ?? "").Trim().Trim('"');
-            if (path.Length == 0) throw new FileNotFoundException(A("请选择 RawTherapee 程序。", "Choose the RawTherapee program."));
+            if (path.Length == 0) throw new FileNotFoundException(T("请选择 RawTherapee 程序。", "Choose the RawTherapee program."));
             path = Path.GetFullPath(path);
             string name = Path.GetFileNameWithoutExtension(path);
             if (name.Equals("rawtherapee", StringComparison.OrdinalIgnoreCase)) path = Path.Combine(Path.GetDirectoryName(path), "rawtherapee-cli" + Path.GetExtension(path));
-            else if (!name.Equals("rawtherapee-cli", StringComparison.OrdinalIgnoreCase)) throw new ArgumentException(A("不是 RawTherapee 命令行转换程序（rawtherapee-cli）：", "Not RawTherapee's command-line converter (rawtherapee-cli): ") + path);
-            if (!File.Exists(path)) throw new FileNotFoundException(A("找不到 RawTherapee 命令行转换程序：", "RawTherapee's command-line converter was not found: ") + path, path);
+            else if (!name.Equals("rawtherapee-cli", StringComparison.OrdinalIgnoreCase)) throw new ArgumentException(T("不是 RawTherapee 命令行转换程序（rawtherapee-cli）：", "Not RawTherapee's command-line converter (rawtherapee-cli): ") + path);
+            if (!File.Exists(path)) throw new FileNotFoundException(T("找不到 RawTherapee 命令行转换程序：", "RawTherapee's command-line converter was not found: ") + path, path);
             return path;
         }
 
         /// <summary>Quotes a path as one argument.</summary>
-        internal static string a(string path) { return ExplorerPath.Quote(path); }
+        internal static string QuoteArgument(string path) { return ExplorerPath.Quote(path); }
 
         /// <summary>Checks the settings before a run; the program path is normalised in place.</summary>
-        internal static void A(ConversionSettings settings)
+        internal static void Validate(ConversionSettings settings)
         {
-            settings.G = A(settings.G);
-            if (string.IsNullOrWhiteSpace(settings.g) || !Directory.Exists(settings.g)) throw new DirectoryNotFoundException(A("RAW 文件目录不存在：", "The RAW folder does not exist: ") + settings.g);
-            if (string.IsNullOrWhiteSpace(settings.H)) throw new ArgumentException(A("请选择输出目录。", "Choose an output folder."));
-            Path.GetFullPath(settings.H);
-            if (settings.j && !File.Exists(settings.I)) throw new FileNotFoundException(A("找不到处理预设：", "The processing profile was not found: ") + settings.I);
+            settings.Program = ResolveConverter(settings.Program);
+            if (string.IsNullOrWhiteSpace(settings.Source) || !Directory.Exists(settings.Source)) throw new DirectoryNotFoundException(T("RAW 文件目录不存在：", "The RAW folder does not exist: ") + settings.Source);
+            if (string.IsNullOrWhiteSpace(settings.Destination)) throw new ArgumentException(T("请选择输出目录。", "Choose an output folder."));
+            Path.GetFullPath(settings.Destination);
+            if (settings.CustomProfile && !File.Exists(settings.Profile)) throw new FileNotFoundException(T("找不到处理预设：", "The processing profile was not found: ") + settings.Profile);
         }
 
         /// <summary>
@@ -63,35 +63,35 @@ namespace LANVETIA.App
         /// same relative folder under the output folder. An existing output is skipped or given the
         /// next free name (name_2.tif, ...). Stop kills the running converter and deletes its partial output.
         /// </summary>
-        internal static ConversionResult A(ConversionSettings settings, IProgress<ConversionProgress> progress, CancellationToken token)
+        internal static ConversionResult ConvertFolder(ConversionSettings settings, IProgress<ConversionProgress> progress, CancellationToken token)
         {
             var result = new ConversionResult();
-            string root = Path.GetFullPath(settings.g), format = Cli.ResultFiles.NormalizeFormat(settings.h);
-            List<string> files = Directory.EnumerateFiles(root, "*", settings.i ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
+            string root = Path.GetFullPath(settings.Source), format = Cli.ResultFiles.NormalizeFormat(settings.Format);
+            List<string> files = Directory.EnumerateFiles(root, "*", settings.Recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
                 .Where(f => RawExtensions.Contains(Path.GetExtension(f))).OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList();
-            result.n = files.Count;
-            string options = (format == "png" ? "-n -b8" : format == "jpg" ? "-j100" : "-t -b16") + (settings.j ? " -p " + a(settings.I) : " -d") + " -Y";
+            result.Total = files.Count;
+            string options = (format == "png" ? "-n -b8" : format == "jpg" ? "-j100" : "-t -b16") + (settings.CustomProfile ? " -p " + QuoteArgument(settings.Profile) : " -d") + " -Y";
             foreach (string file in files)
             {
                 if (token.IsCancellationRequested) break;
                 if (progress != null) progress.Report(result.Progress(file));
                 string folder = Path.GetDirectoryName(file), relative = folder.Length > root.Length ? folder.Substring(root.Length).TrimStart('\\', '/') : "";
-                string directory = Path.Combine(settings.H, relative), name = Path.GetFileNameWithoutExtension(file), target = Path.Combine(directory, name + "." + format);
-                if (File.Exists(target) && !settings.J) { result.p++; result.O++; continue; }
+                string directory = Path.Combine(settings.Destination, relative), name = Path.GetFileNameWithoutExtension(file), target = Path.Combine(directory, name + "." + format);
+                if (File.Exists(target) && !settings.Rename) { result.Skipped++; result.Done++; continue; }
                 try
                 {
                     Directory.CreateDirectory(directory);
                     target = Cli.ResultFiles.OutputPath(directory, name, format);
-                    int code; string output = Run(settings.G, "-o " + a(target) + " " + options + " -c " + a(file), token, out code);
+                    int code; string output = Run(settings.Program, "-o " + QuoteArgument(target) + " " + options + " -c " + QuoteArgument(file), token, out code);
                     // A converter killed by Stop leaves no file behind and no count.
                     if (token.IsCancellationRequested && code != 0) { if (File.Exists(target)) File.Delete(target); break; }
-                    if (code == 0 && File.Exists(target)) result.o++;
-                    else { result.P++; result.q.Add(file + Environment.NewLine + (output.Length > 0 ? output : A("退出代码 ", "Exit code ") + code)); }
+                    if (code == 0 && File.Exists(target)) result.Converted++;
+                    else { result.Failed++; result.Errors.Add(file + Environment.NewLine + (output.Length > 0 ? output : T("退出代码 ", "Exit code ") + code)); }
                 }
-                catch (Exception e) { result.P++; result.q.Add(file + Environment.NewLine + e.Message); }
-                result.O++;
+                catch (Exception e) { result.Failed++; result.Errors.Add(file + Environment.NewLine + e.Message); }
+                result.Done++;
             }
-            result.Q = token.IsCancellationRequested && result.O < result.n;
+            result.Stopped = token.IsCancellationRequested && result.Done < result.Total;
             if (progress != null) progress.Report(result.Progress(""));
             return result;
         }
@@ -114,8 +114,8 @@ namespace LANVETIA.App
     // The dialog's choices; remembered as JSON beside the program's other settings.
     internal sealed class ConversionSettings
     {
-        public string G = "", g = "", H = "", h = "tif", I = "";
-        public bool i, J, j, K;
+        public string Program = "", Source = "", Destination = "", Format = "tif", Profile = "";
+        public bool Recursive, Rename, CustomProfile, OpenWhenDone;
 
         internal static string FilePath
         {
@@ -123,7 +123,7 @@ namespace LANVETIA.App
         }
 
         /// <summary>Reads the file (FilePath when null); a missing or unreadable file gives the defaults.</summary>
-        internal static ConversionSettings A(string path)
+        internal static ConversionSettings Load(string path)
         {
             var settings = new ConversionSettings();
             try
@@ -131,8 +131,8 @@ namespace LANVETIA.App
                 Dictionary<string, object> values = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(path ?? FilePath)) ?? new Dictionary<string, object>();
                 Func<string, string, string> text = (key, value) => { object v; return values.TryGetValue(key, out v) && v is string ? (string)v : value; };
                 Func<string, bool, bool> flag = (key, value) => { object v; return values.TryGetValue(key, out v) && v is bool ? (bool)v : value; };
-                settings.G = text("program", settings.G); settings.g = text("source", settings.g); settings.H = text("destination", settings.H); settings.h = text("format", settings.h); settings.I = text("profile", settings.I);
-                settings.i = flag("recursive", settings.i); settings.J = flag("rename", settings.J); settings.j = flag("customProfile", settings.j); settings.K = flag("openWhenDone", settings.K);
+                settings.Program = text("program", settings.Program); settings.Source = text("source", settings.Source); settings.Destination = text("destination", settings.Destination); settings.Format = text("format", settings.Format); settings.Profile = text("profile", settings.Profile);
+                settings.Recursive = flag("recursive", settings.Recursive); settings.Rename = flag("rename", settings.Rename); settings.CustomProfile = flag("customProfile", settings.CustomProfile); settings.OpenWhenDone = flag("openWhenDone", settings.OpenWhenDone);
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
@@ -142,28 +142,28 @@ namespace LANVETIA.App
         }
 
         /// <summary>Writes the file (FilePath when null), creating its folder.</summary>
-        internal void a(string path)
+        internal void Save(string path)
         {
             string file = Path.GetFullPath(path ?? FilePath);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "program", G }, { "source", g }, { "destination", H }, { "format", h }, { "recursive", i }, { "rename", J }, { "customProfile", j }, { "profile", I }, { "openWhenDone", K } }));
+            File.WriteAllText(file, new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "program", Program }, { "source", Source }, { "destination", Destination }, { "format", Format }, { "recursive", Recursive }, { "rename", Rename }, { "customProfile", CustomProfile }, { "profile", Profile }, { "openWhenDone", OpenWhenDone } }));
         }
     }
 
-    // A progress report: k files in all, L done (l converted, M failed, m skipped), N the file now converting.
+    // A progress report: files in all, done (converted, failed, skipped), and the file now converting.
     internal sealed class ConversionProgress
     {
-        public int k, L, l, M, m;
-        public string N = "";
+        public int Total, Done, Converted, Failed, Skipped;
+        public string CurrentFile = "";
     }
 
-    // The end of a run: n files in all, O done (o converted, P failed, p skipped), Q stopped, q the error texts.
+    // The end of a run: files in all, done (converted, failed, skipped), whether it was stopped, and the error texts.
     internal sealed class ConversionResult
     {
-        public int n, O, o, P, p;
-        public bool Q;
-        public List<string> q = new List<string>();
+        public int Total, Done, Converted, Failed, Skipped;
+        public bool Stopped;
+        public List<string> Errors = new List<string>();
 
-        internal ConversionProgress Progress(string file) { return new ConversionProgress { k = n, L = O, l = o, M = P, m = p, N = file }; }
+        internal ConversionProgress Progress(string file) { return new ConversionProgress { Total = Total, Done = Done, Converted = Converted, Failed = Failed, Skipped = Skipped, CurrentFile = file }; }
     }
 }
