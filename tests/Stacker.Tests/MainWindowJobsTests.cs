@@ -357,7 +357,7 @@ public class MainWindowRulesTests : IDisposable
     [Fact]
     public void SequenceWarningFlagsIrregularNumbering()
     {
-        Func<long[], string[], bool> warn = (stamps, names) => FileSequenceHelper.IsNumberedSequence(names, stamps);
+        Func<long[], string[], bool> warn = (stamps, names) => FileSequenceHelper.HasIrregularNumbering(names, stamps);
         long[] same = { 5, 5, 5 }, uneven = { 1, 5, 6 };
         Assert.False(warn(same, new[] { "IMG_1", "IMG_9" }));
         Assert.False(warn(new long[] { 10, 20, 30 }, new[] { "a", "b", "c" }));

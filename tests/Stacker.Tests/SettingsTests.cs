@@ -75,7 +75,7 @@ public class SettingsTests : IDisposable
         using (var window = Gui.OpenMain())
         {
             Gui.DismissNextModal(DialogResult.OK, f => ((DeviceSettingsDialog)f).Choices.SelectedIndex = 0);
-            Gui.Call(window, "ShowGpuInfo");
+            Gui.Call(window, "ShowDeviceSettings");
             Gui.DismissNextModal(DialogResult.OK, f => Gui.Field<RadioButton>(f, "_friendly").Checked = true);
             Gui.Call(window, "ShowGpuModeSettings");
             Gui.DismissNextModal(DialogResult.OK, f => ((ThreadSettingsDialog)f).Count.Value = 1);

@@ -34,32 +34,32 @@ namespace Cli {
         /// Either way the settings are then saved to FilePath.
         /// </summary>
         public static AppearanceSettings LoadDefault() {
-            string e = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            string unversionedPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "JallaRex Stacker Free", "appearance-cache.txt");
-            return Load(File.Exists(FilePath) ? FilePath : e);
+            return Load(File.Exists(FilePath) ? FilePath : unversionedPath);
         }
 
         /// <summary>
         /// One value per line, in the order SaveTo writes them. Missing lines keep the field
         /// defaults, and a missing or unreadable file gives all defaults.
         /// </summary>
-        internal static AppearanceSettings Load(string e) {
-            AppearanceSettings f = new AppearanceSettings();
+        internal static AppearanceSettings Load(string path) {
+            AppearanceSettings settings = new AppearanceSettings();
             try {
-                string[] g = File.ReadAllLines(e);
+                string[] lines = File.ReadAllLines(path);
                 // Any text other than the keyword reads as false, so a present but unrecognised
                 // line turns an option off even when its default is true.
-                f.LightTheme = g.Length > 0 && g[0] == "light";
-                if (g.Length > 1) f.CacheDirectory = g[1];
-                if (g.Length > 2) f.OutputFormat = ResultFiles.NormalizeFormat(g[2]);
-                if (g.Length > 3) f.language = g[3].Trim() == "en" ? "en" : "zh";
-                if (g.Length > 4) f.GpuFriendly = g[4].Trim() == "friendly";
-                if (g.Length > 5) f.UseChroma = g[5].Trim() == "chroma";
-                if (g.Length > 6) f.EdgeProfiles = g[6].Trim() == "edge-profiles";
+                settings.LightTheme = lines.Length > 0 && lines[0] == "light";
+                if (lines.Length > 1) settings.CacheDirectory = lines[1];
+                if (lines.Length > 2) settings.OutputFormat = ResultFiles.NormalizeFormat(lines[2]);
+                if (lines.Length > 3) settings.language = lines[3].Trim() == "en" ? "en" : "zh";
+                if (lines.Length > 4) settings.GpuFriendly = lines[4].Trim() == "friendly";
+                if (lines.Length > 5) settings.UseChroma = lines[5].Trim() == "chroma";
+                if (lines.Length > 6) settings.EdgeProfiles = lines[6].Trim() == "edge-profiles";
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
-            return f;
+            return settings;
         }
 
         public void Save() { SaveTo(FilePath); }
@@ -68,9 +68,9 @@ namespace Cli {
         /// The line order here must match the indexes in Load. The folder is created first because
         /// WriteAllLines does not create it.
         /// </summary>
-        internal void SaveTo(string e) {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(e)));
-            File.WriteAllLines(e, new[]{LightTheme?"light":"dark", CacheDirectory, ResultFiles.NormalizeFormat(OutputFormat), language, GpuFriendly?"friendly":"full-speed", UseChroma ? "chroma" : "off", EdgeProfiles ? "edge-profiles" : "off"});
+        internal void SaveTo(string path) {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            File.WriteAllLines(path, new[]{LightTheme?"light":"dark", CacheDirectory, ResultFiles.NormalizeFormat(OutputFormat), language, GpuFriendly?"friendly":"full-speed", UseChroma ? "chroma" : "off", EdgeProfiles ? "edge-profiles" : "off"});
         }
 
         /// <summary>
@@ -84,24 +84,24 @@ namespace Cli {
         /// gets a random name, and CreateNew never overwrites an existing file. DeleteOnClose
         /// removes the probe when the stream is disposed.
         /// </summary>
-        public static string ValidateCacheDirectory(string e) {
-            string f = Path.GetFullPath(e);
-            if (f.Length >= 246) throw new IOException(global::LANVETIA.App.Locales.Translate("cache_path_long"));
-            if (!Directory.Exists(f)) throw new DirectoryNotFoundException(global::LANVETIA.App.Locales.Translate("cache_unavailable"));
-            string g = Path.Combine(f, ".lanvetia-write-test-" + Guid.NewGuid().ToString("N"));
-            using (FileStream h = new FileStream(g, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose))
-                h.WriteByte(0);
-            return f;
+        public static string ValidateCacheDirectory(string path) {
+            string fullPath = Path.GetFullPath(path);
+            if (fullPath.Length >= 246) throw new IOException(global::LANVETIA.App.Locales.Translate("cache_path_long"));
+            if (!Directory.Exists(fullPath)) throw new DirectoryNotFoundException(global::LANVETIA.App.Locales.Translate("cache_unavailable"));
+            string probePath = Path.Combine(fullPath, ".lanvetia-write-test-" + Guid.NewGuid().ToString("N"));
+            using (FileStream probe = new FileStream(probePath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose))
+                probe.WriteByte(0);
+            return fullPath;
         }
 
-        public static string DescribeFreeSpace(string e) {
+        public static string DescribeFreeSpace(string path) {
             // Ends the path with exactly one separator, e.g. "D:\cache\" and "D:\cache" both
             // become "D:\cache\".
-            string j = e.TrimEnd(Path.DirectorySeparatorChar);
-            ulong k, l, m;
+            string root = path.TrimEnd(Path.DirectorySeparatorChar);
+            ulong available, total, free;
             // Converts available bytes to GiB, e.g. 5368709120 gives 5.0.
-            return GetDiskFreeSpaceEx(j+Path.DirectorySeparatorChar, out k, out l, out m) ?
-                global::LANVETIA.App.Locales.FormatTranslated("cache_free", new object[]{ k / 1024.0 / 1024 / 1024 }) : global::LANVETIA.App.Locales.Translate("cache_unavailable");
+            return GetDiskFreeSpaceEx(root+Path.DirectorySeparatorChar, out available, out total, out free) ?
+                global::LANVETIA.App.Locales.FormatTranslated("cache_free", new object[]{ available / 1024.0 / 1024 / 1024 }) : global::LANVETIA.App.Locales.Translate("cache_unavailable");
         }
     }
 }

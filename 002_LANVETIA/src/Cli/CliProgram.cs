@@ -39,18 +39,17 @@ namespace Cli
  static string description(int device){byte[]b=new byte[2048];Engine.lanvetia_device_description(device,b,b.Length);return Engine.GetString(b);}
  static int selectDevice(string requested)
  {
-  string want=requested;
   int count=Engine.lanvetia_device_count(),id;
-  if(want=="auto")id=Engine.lanvetia_selected_device();
-  else if(want=="cpu")id=0;
-  else if(want=="cuda"||want=="opencl")
+  if(requested=="auto")id=Engine.lanvetia_selected_device();
+  else if(requested=="cpu")id=0;
+  else if(requested=="cuda"||requested=="opencl")
   {
    // FirstOrDefault yields 0 when no description contains "cuda:" or "opencl:", so 0 is treated as
    // not found. Index 0 is the one "cpu" picks.
-   id=Enumerable.Range(0,count).FirstOrDefault(i=>description(i).IndexOf(want+":",StringComparison.OrdinalIgnoreCase)>=0);
+   id=Enumerable.Range(0,count).FirstOrDefault(i=>description(i).IndexOf(requested+":",StringComparison.OrdinalIgnoreCase)>=0);
    if(id==0)return -1;
   }
-  else if(!int.TryParse(want,out id))return -1;
+  else if(!int.TryParse(requested,out id))return -1;
   // Out-of-range indices and a refused selection both return -1, which Run turns into exit code 3.
   if(id<0||id>=count||Engine.lanvetia_select_device(id)!=0)return -1;
   return id;

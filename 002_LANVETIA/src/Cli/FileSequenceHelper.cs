@@ -10,7 +10,7 @@ namespace Cli {
     /// for names like IMG_0012, IMG_0014, IMG_0016 (pattern "IMG_#", step 2). Otherwise it returns
     /// true.
     /// </summary>
-    internal static bool IsNumberedSequence(IList<string> files, IList<long> stamps) {
+    internal static bool HasIrregularNumbering(IList<string> files, IList<long> stamps) {
       if (files.Count < 3) return false;
       // Stamps are used only when there is one per file.
       bool even = stamps.Count == files.Count;

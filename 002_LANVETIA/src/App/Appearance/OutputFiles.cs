@@ -42,12 +42,12 @@ namespace Cli
                 default: return "png";
             }
         }
-        // 出力ファイル名: 16bit時は WS_F_Dmap_/WS_F_Pmax_、従来は WS_Dmap_/WS_Pmax_
-        public static string ResultName(bool sixteenBit, int mode, DateTime time)
+        // 出力ファイル名: 高速時は WS_F_Dmap_/WS_F_Pmax_、従来は WS_Dmap_/WS_Pmax_
+        public static string ResultName(bool fast, int mode, DateTime time)
         {
             // Only mode 1 gives Dmap. Every other value gives Pmax. The invariant culture keeps
             // the timestamp in Gregorian form with ASCII digits, down to seconds.
-            return (sixteenBit ? "WS_F_" : "WS_") + (mode == 1 ? "Dmap_" : "Pmax_")
+            return (fast ? "WS_F_" : "WS_") + (mode == 1 ? "Dmap_" : "Pmax_")
                 + time.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture);
         }
         // フォーマット既定拡張子付きでファイル名を決定し、同名があれば "name_2.ext" に連番

@@ -18,11 +18,11 @@ namespace App.Appearance
             // Two or fewer files never count as irregular.
             if (files.Count < 3) return false;
             // 全て同一タイムスタンプ(ダウンロード時刻が揃った等)は順序判定を捨てる
-            bool anyValid = ticks.Count == files.Count;
-            long stepTicks = anyValid ? ticks[1] - ticks[0] : 0;
-            anyValid &= stepTicks != 0;
-            for (int k = 2; anyValid && k < ticks.Count; k++) anyValid = (ticks[k] - ticks[k - 1] == stepTicks);
-            if (anyValid) return false;
+            bool evenlySpaced = ticks.Count == files.Count;
+            long stepTicks = evenlySpaced ? ticks[1] - ticks[0] : 0;
+            evenlySpaced &= stepTicks != 0;
+            for (int k = 2; evenlySpaced && k < ticks.Count; k++) evenlySpaced = (ticks[k] - ticks[k - 1] == stepTicks);
+            if (evenlySpaced) return false;
 
             decimal prev = 0; decimal step = 0; string stem = null;
             for (int k = 0; k < files.Count; k++)

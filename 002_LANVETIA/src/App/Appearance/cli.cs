@@ -17,13 +17,13 @@ namespace App.Appearance
                    LOAD_LIBRARY_SEARCH_SYSTEM32=0x00000800;
         static bool initialized;
         static IntPtr engine=IntPtr.Zero;
-        static readonly object ImageFormatMap=new object();
+        static readonly object syncRoot=new object();
         [DllImport("kernel32.dll",SetLastError=true)] static extern bool SetDefaultDllDirectories(uint flags);
         [DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)] static extern IntPtr LoadLibraryEx(string path,IntPtr reserved,uint flags);
         internal static void InitializeSecureLoading()
         {
             // One lock guards both the one-time search setup and the engine handle.
-            lock(ImageFormatMap)
+            lock(syncRoot)
             {
                 if(initialized)return;
                 // 仅允许可执行文件目录、系统目录，以及通过绝对路径显式指定的目录。
@@ -43,7 +43,7 @@ namespace App.Appearance
         }
         internal static void LoadEngine()
         {
-            lock(ImageFormatMap)
+            lock(syncRoot)
             {
                 // The engine is loaded at most once. A failed load leaves the handle zero, so a
                 // later call tries again.
@@ -55,7 +55,7 @@ namespace App.Appearance
     }
     static class CommandLine
     {
-        const string D="JallaRex Stacker Free CLI\nUsage:\n  \"JallaRex Stacker Free.exe\" --input DIR --output FILE [options]\n  \"JallaRex Stacker Free.exe\" --list-devices\n\n--input DIR          Input directory (top level only; filename order).\n--output FILE        Output .png, .jpg, .jpeg, .tif or .tiff.\n--algorithm NAME     pmax (default), dmap, pmax-fast, dmap-fast.\n--gpu DEVICE         auto (default), cpu, cuda, opencl, or device index.\n--overwrite          Replace an existing output only after successful rendering.\n--list-devices       List device indices and exit.\n--help               Print this help and exit.\nInput: JPG/JPEG, PNG, BMP, TIF/TIFF; at least two images.\nNo arguments: open the normal graphical interface.\nCLI does not show windows or advertisements. Ctrl+C requests cancellation.\nExit codes: 0 success, 1 processing/runtime failure, 2 invalid arguments/input,\n            3 requested device unavailable, 130 cancelled.\nPowerShell: use Start-Process -Wait -PassThru for reliable waiting/exit codes.\nCMD: use start /wait \"\" \"JallaRex Stacker Free.exe\" [options].";
+        const string HelpText="JallaRex Stacker Free CLI\nUsage:\n  \"JallaRex Stacker Free.exe\" --input DIR --output FILE [options]\n  \"JallaRex Stacker Free.exe\" --list-devices\n\n--input DIR          Input directory (top level only; filename order).\n--output FILE        Output .png, .jpg, .jpeg, .tif or .tiff.\n--algorithm NAME     pmax (default), dmap, pmax-fast, dmap-fast.\n--gpu DEVICE         auto (default), cpu, cuda, opencl, or device index.\n--overwrite          Replace an existing output only after successful rendering.\n--list-devices       List device indices and exit.\n--help               Print this help and exit.\nInput: JPG/JPEG, PNG, BMP, TIF/TIFF; at least two images.\nNo arguments: open the normal graphical interface.\nCLI does not show windows or advertisements. Ctrl+C requests cancellation.\nExit codes: 0 success, 1 processing/runtime failure, 2 invalid arguments/input,\n            3 requested device unavailable, 130 cancelled.\nPowerShell: use Start-Process -Wait -PassThru for reliable waiting/exit codes.\nCMD: use start /wait \"\" \"JallaRex Stacker Free.exe\" [options].";
         [DllImport("kernel32.dll",SetLastError=true)] static extern bool AttachConsole(uint pid);
         [DllImport("kernel32.dll")] static extern IntPtr GetStdHandle(int id);
         [DllImport("kernel32.dll")] static extern bool SetStdHandle(int id,IntPtr h);
@@ -96,17 +96,17 @@ namespace App.Appearance
         }
         internal static int RunCommand(string[] args)
         {
-            int cancelled=0; bool selected=false; string temp=null; int code;
+            int cancelled=0; bool engineStarted=false; string temp=null; int code;
             // Setting e.Cancel keeps the process alive so the engine can stop cleanly and the
             // temporary file can be removed.
             ConsoleCancelEventHandler onCancel=(object sender,ConsoleCancelEventArgs e)=>{e.Cancel=true;Interlocked.Exchange(ref cancelled,1);};
             try
             {
                 AttachParentConsole();NativeLoader.InitializeSecureLoading();
-                if(args.Length==1&&(args[0]=="--help"||args[0]=="-h")){Console.WriteLine(D);return 0;}
+                if(args.Length==1&&(args[0]=="--help"||args[0]=="-h")){Console.WriteLine(HelpText);return 0;}
                 if(args.Length==1&&args[0]=="--list-devices")
                 {
-                    NativeLoader.LoadEngine();selected=true;
+                    NativeLoader.LoadEngine();engineStarted=true;
                     for(int i=0;i<Engine.lanvetia_device_count();i++)Console.WriteLine(i+"\t"+GetDeviceDescription(i));return 0;
                 }
                 var options=new Dictionary<string,string>(StringComparer.Ordinal);bool overwrite=false;
@@ -139,7 +139,7 @@ namespace App.Appearance
                 if(files.Length<2)throw new ArgumentException("At least two supported input images are required.");
                 // Initialize only after all parsing/path validation can no longer exit.
                 // No file/output mutation occurs before this point.
-                NativeLoader.LoadEngine(); selected=true;
+                NativeLoader.LoadEngine(); engineStarted=true;
                 int device=SelectDevice(requested);if(device<0){Console.Error.WriteLine("Requested device is unavailable: "+requested);return 3;}
                 Console.WriteLine("Device: "+device+" "+GetDeviceDescription(device));Console.WriteLine("Algorithm: "+method+"; frames: "+files.Length);
                 string dir=Path.GetDirectoryName(output);Directory.CreateDirectory(dir);
@@ -192,7 +192,7 @@ namespace App.Appearance
                 if(temp!=null)try{File.Delete(temp);}catch{}
                 // The engine is shut down only if it was loaded on this path. Errors during
                 // cleanup are swallowed so the exit code already chosen is kept.
-                if(selected)try{Engine.lanvetia_engine_shutdown();}catch{}
+                if(engineStarted)try{Engine.lanvetia_engine_shutdown();}catch{}
             }
         }
     }

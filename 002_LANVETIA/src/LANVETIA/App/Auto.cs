@@ -47,7 +47,7 @@ namespace LANVETIA.App
         /// The handle is set before the GPU call, so a failure there frees the session through
         /// Dispose. If creation fails, Check throws before any handle is stored.
         /// </summary>
-        public AutoRetouchSession(NativeImage target, bool useGpu = false) : base(true) { IntPtr a; Check(lanvetia_auto_create(target, out a)); SetHandle(a); try { Check(lanvetia_auto_set_gpu(this, useGpu ? 1 : 0)); } catch { Dispose(); throw; } }
+        public AutoRetouchSession(NativeImage target, bool useGpu = false) : base(true) { IntPtr h; Check(lanvetia_auto_create(target, out h)); SetHandle(h); try { Check(lanvetia_auto_set_gpu(this, useGpu ? 1 : 0)); } catch { Dispose(); throw; } }
         /// <summary>
         /// Code 1 means the buffer holds a NUL-terminated UTF-8 device name. Codes 2 to 4 give the
         /// reason for using the CPU, any other non-negative code means plain CPU, and negative

@@ -161,14 +161,14 @@ namespace LANVETIA.App
                     e.Graphics.FillRectangle(b, e.Bounds);
                 using (var t = new SolidBrush(sel ? Color.White : Text))
                 using (var font = UiFont())
-                    e.Graphics.DrawString(lobText(lb, e.Index), font, t, new RectangleF(e.Bounds.X + 6, e.Bounds.Y, e.Bounds.Width - 8, e.Bounds.Height), StringFormat.GenericDefault);
+                    e.Graphics.DrawString(ItemText(lb, e.Index), font, t, new RectangleF(e.Bounds.X + 6, e.Bounds.Y, e.Bounds.Width - 8, e.Bounds.Height), StringFormat.GenericDefault);
             };
         }
 
         /// <summary>
         /// A null item is drawn as empty text.
         /// </summary>
-        static string lobText(ListBox lb, int i) { object o = lb.Items[i]; return o != null ? o.ToString() : ""; }
+        static string ItemText(ListBox lb, int i) { object o = lb.Items[i]; return o != null ? o.ToString() : ""; }
 
         public static void StyleCheck(CheckBox cb)
         {

@@ -444,7 +444,7 @@ namespace LANVETIA.App {
             language.DropDownItems.Add(langEn);
             language.DropDownItems.Add(langZh);
             settings.DropDownItems.Add(language);
-            settings.DropDownItems.Add(Locales.Translate("action_gpu_settings"), null, (s, e) => ShowGpuInfo());
+            settings.DropDownItems.Add(Locales.Translate("action_gpu_settings"), null, (s, e) => ShowDeviceSettings());
             var gpuMode = settings.DropDownItems.Add(Locales.Translate("gpu_mode_settings"), null, (s, e) => ShowGpuModeSettings());
             settings.DropDownOpening += (s, e) => gpuMode.Enabled = _renderTask == null || _renderTask.IsCompleted;
             settings.DropDownItems.Add(Locales.Translate("action_thread_settings"), null, (s, e) => ShowThreadSettings());
@@ -540,7 +540,7 @@ namespace LANVETIA.App {
                 TextAlign = ContentAlignment.MiddleLeft, Font = DarkTheme.UiFont()
             };
             var view = new MagnifierView { Dock = DockStyle.Fill, Hint = Locales.Translate(isSource ? "drag_hint" : "result_hint") };
-            var slider = new Panel { Dock = DockStyle.Fill, BackColor = ColorTranslator.FromHtml("#2a2a2a") };
+            var footerPanel = new Panel { Dock = DockStyle.Fill, BackColor = ColorTranslator.FromHtml("#2a2a2a") };
             var info = new Label {
                 Text = "-- / --", Width = 60, TextAlign = ContentAlignment.MiddleCenter,
                 ForeColor = DarkTheme.Text, Font = DarkTheme.UiFont(), Left = 10, Top = 10, Height = 20
@@ -552,7 +552,7 @@ namespace LANVETIA.App {
                 _sourceView = view;
                 _sourceInfo = info;
                 bar = new TrackBar {
-                    Left = 76, Top = 6, Width = slider.Width - 160,
+                    Left = 76, Top = 6, Width = footerPanel.Width - 160,
                     Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
                     Minimum = 0, Maximum = 0, Enabled = false, TickStyle = TickStyle.None
                 };
@@ -598,10 +598,10 @@ namespace LANVETIA.App {
                 bar!.Dock = DockStyle.Fill;
                 navBar.Controls.Add(info, 0, 0);
                 navBar.Controls.Add(bar, 1, 0);
-                slider.Controls.Add(navBar);
+                footerPanel.Controls.Add(navBar);
             }
             if (zoomInfo != null) {
-                slider.Controls.Add(zoomInfo);
+                footerPanel.Controls.Add(zoomInfo);
             }
 
             if (isSource) {
@@ -609,7 +609,7 @@ namespace LANVETIA.App {
             }
             panel.Controls.Add(title, 0, 0);
             panel.Controls.Add(view, 0, 1);
-            panel.Controls.Add(slider, 0, 2);
+            panel.Controls.Add(footerPanel, 0, 2);
             return panel;
         }
 
@@ -727,7 +727,7 @@ namespace LANVETIA.App {
             panel.Controls.Add(fusionGroup);
             panel.Controls.Add(_cbGpu);
 
-            var sourceResult = BuildListPanel(true, out _sourceImagesLabel, out _btnSourceOrder, out _fileList);
+            var sourceList = BuildListPanel(true, out _sourceImagesLabel, out _btnSourceOrder, out _fileList);
             _helpTips.SetToolTip(_btnSourceOrder, Locales.Translate("tip_source_order"));
             _fileList.SelectionMode = SelectionMode.MultiExtended;
             _btnSourceOrder.CheckedChanged += (s, e) => {
@@ -788,7 +788,7 @@ namespace LANVETIA.App {
                 deleteAllSources.Enabled = _stackPaths.Count > 0;
             };
             _fileList.ContextMenuStrip = sourceMenu;
-            var outputResult = BuildListPanel(false, out _outputLabel, out _, out _outputList);
+            var outputList = BuildListPanel(false, out _outputLabel, out _, out _outputList);
             _outputList.DoubleClick += (s, e) => SaveResult();
             _outputList.SelectedIndexChanged += (s, e) => ShowOutputResult();
             _outputList.MouseDown += (s, e) => { if (e.Button == MouseButtons.Right) _outputList.SelectedIndex = _outputList.IndexFromPoint(e.Location); };
@@ -835,8 +835,8 @@ namespace LANVETIA.App {
             _statusGrid = statusPanel;
 
             root.Controls.Add(panel, 0, 0);
-            root.Controls.Add(sourceResult, 0, 1);
-            root.Controls.Add(outputResult, 0, 2);
+            root.Controls.Add(sourceList, 0, 1);
+            root.Controls.Add(outputList, 0, 2);
             root.Controls.Add(statusPanel, 0, 3);
             return root;
         }
@@ -1251,7 +1251,7 @@ namespace LANVETIA.App {
             UpdateOutputActions();
         }
 
-        private void ShowGpuInfo() {
+        private void ShowDeviceSettings() {
             if (_renderTask != null && !_renderTask.IsCompleted) return;
             var labels = new List<string>();
             for (int i = 0; i < Engine.lanvetia_device_count(); i++) { var buffer = new byte[1024]; Engine.lanvetia_device_description(i, buffer, buffer.Length); labels.Add(Engine.GetString(buffer)); }
@@ -1611,8 +1611,8 @@ namespace LANVETIA.App {
                         ptrs[i] = pins[i].AddrOfPinnedObject();
                     }
                     if (Engine.lanvetia_job_set_stack(job, ptrs, ptrs.Length) != 0) throw new Exception("set_stack failed");
-                    var threadOpts = template;
-                    Engine.lanvetia_job_set_options(job, ref threadOpts);
+                    var groupOptions = template;
+                    Engine.lanvetia_job_set_options(job, ref groupOptions);
                     int rc = Engine.lanvetia_job_run(job, tick, IntPtr.Zero, ref cancelFlag);
                     if (rc == 0) {
                         using (var native = NativeImage.FromJob(job)) OutputFiles.Save(native, BatchOutputPath(outputFolder, prefix, gi + 1, ext));

@@ -424,7 +424,7 @@ namespace LANVETIA.App
             langZh.Click += (s, e) => { SetLanguage("zh"); langZh.Checked = Locales.Lang != "en"; langEn.Checked = !langZh.Checked; };
             language.DropDownItems.Add(langEn); language.DropDownItems.Add(langZh);
             settings.DropDownItems.Add(language);
-            settings.DropDownItems.Add(Locales.Translate("action_gpu_settings"), null, (s, e) => ShowGpuInfo());
+            settings.DropDownItems.Add(Locales.Translate("action_gpu_settings"), null, (s, e) => ShowDeviceSettings());
             var gpuMode = settings.DropDownItems.Add(Locales.Translate("gpu_mode_settings"), null, (s, e) => ShowGpuModeSettings());
             settings.DropDownOpening += (s, e) => gpuMode.Enabled = _renderTask == null || _renderTask.IsCompleted;
             settings.DropDownItems.Add(Locales.Translate("action_thread_settings"), null, (s, e) => ShowThreadSettings());
@@ -961,7 +961,7 @@ namespace LANVETIA.App
                 try
                 {
                     var stamps = _stackPaths.Select(p => File.GetCreationTimeUtc(p).Ticks).ToList();
-                    warn = FileSequenceHelper.IsNumberedSequence(_stackPaths, stamps);
+                    warn = FileSequenceHelper.HasIrregularNumbering(_stackPaths, stamps);
                 }
                 catch (IOException) { warn = true; }
                 catch (UnauthorizedAccessException) { warn = true; }
@@ -1062,7 +1062,7 @@ namespace LANVETIA.App
             _statusGpu.Text = GpuStatusText();
             UpdateOutputActions();
         }
-        private void ShowGpuInfo()
+        private void ShowDeviceSettings()
         {
             if (_renderTask != null && !_renderTask.IsCompleted) return;
             var devices = new List<string>();
@@ -1366,10 +1366,10 @@ namespace LANVETIA.App
         /// </summary>
         internal static string BatchOutputPath(string folder, string prefix, int index, string ext)
         {
-            string basic = prefix + "_batch_g" + index.ToString("D3");
-            string path = Path.Combine(folder, basic + ext);
+            string baseName = prefix + "_batch_g" + index.ToString("D3");
+            string path = Path.Combine(folder, baseName + ext);
             for (int suffix = 2; File.Exists(path); suffix++)
-                path = Path.Combine(folder, basic + "_" + suffix + ext);
+                path = Path.Combine(folder, baseName + "_" + suffix + ext);
             return path;
         }
 
@@ -1427,11 +1427,11 @@ namespace LANVETIA.App
                 opts.SensorDustEnabled = _sensorCheck.Checked ? 1 : 0;
 
                 // Format index 1 is JPEG, 2 is TIFF, and anything else is PNG.
-                string ext2 = formatBox.SelectedIndex == 1 ? ".jpg" : formatBox.SelectedIndex == 2 ? ".tif" : ".png";
+                string outputExt = formatBox.SelectedIndex == 1 ? ".jpg" : formatBox.SelectedIndex == 2 ? ".tif" : ".png";
                 string folderName = Path.GetFileNameWithoutExtension(folder.TrimEnd('\\', '/'));
                 // A root folder has no name, so "batch" is used as the prefix.
                 string prefix = string.IsNullOrEmpty(folderName) ? "batch" : folderName;
-                var spec = new BatchSpec { Groups = BuildBatchGroups(photos, (int)countBox.Value), Options = opts, OutputFolder = outputFolder, Ext = ext2, Prefix = prefix };
+                var spec = new BatchSpec { Groups = BuildBatchGroups(photos, (int)countBox.Value), Options = opts, OutputFolder = outputFolder, Ext = outputExt, Prefix = prefix };
                 StartBatch(spec);
             }
         }

@@ -120,9 +120,9 @@ namespace LANVETIA.App
         /// </summary>
         internal static int StartIndex(StartupAdSet set, AdRotation state, string language)
         {
-            bool custom = language == "en" ? state.enBundled : state.zhBundled;
+            bool lastBundled = language == "en" ? state.enBundled : state.zhBundled;
             string[] shown = language == "en" ? state.enShown : state.zhShown;
-            if (custom && !set.bundled && shown != null && shown.Length > 0)
+            if (lastBundled && !set.bundled && shown != null && shown.Length > 0)
             {
                 int last = Array.FindIndex(set.ads, delegate(StartupAd ad) { return Identity(ad) == shown[shown.Length - 1]; });
                 if (last >= 0) return (last + 1) % set.ads.Length;
@@ -553,13 +553,13 @@ namespace LANVETIA.App
         internal static void ShowDaily(string language)
         {
             Directory.CreateDirectory(Root);
-            FileStream l = null;
+            FileStream lockFile = null;
             Stopwatch waited = Stopwatch.StartNew();
-            while (l == null)
+            while (lockFile == null)
             {
                 try
                 {
-                    l = new FileStream(Path.Combine(Root, "display.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                    lockFile = new FileStream(Path.Combine(Root, "display.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                 }
                 catch (IOException e)
                 {
@@ -568,7 +568,7 @@ namespace LANVETIA.App
                     System.Threading.Thread.Sleep(100);
                 }
             }
-            using (l)
+            using (lockFile)
             {
                 string legacy = Path.Combine(Root, "last-shown.txt");
                 string rotationFile = Path.Combine(Root, "rotation.json");
@@ -627,12 +627,12 @@ namespace LANVETIA.App
             StartupAdSet cached = Load(language);
             string source = cached != null ? "Downloaded cache / 已下载缓存" : "Bundled Ad folder / 安装包内置图片";
             if (cached == null) cached = LoadBundled(language);
-            string latestLatest = "";
-            try { latestLatest = CurrentRefreshLog(File.ReadAllText(Path.Combine(Root, "diagnostic.log")), language); } catch { }
+            string refreshLog = "";
+            try { refreshLog = CurrentRefreshLog(File.ReadAllText(Path.Combine(Root, "diagnostic.log")), language); } catch { }
             return "Startup Ads 1.4\r\n" + Endpoint(language) +
                 "\r\nSource: " + source + "\r\nPreferred cache: " + CachePath(language) + "\r\nFallback cache: " + ManifestPath(Root, language) + "\r\n" +
                 (cached == null ? "No usable cache / 没有可用缓存" : "enabled=" + cached.enabled + "; products=" + (cached.ads == null ? 0 : cached.ads.Length)) +
-                "\r\n\r\n" + latestLatest;
+                "\r\n\r\n" + refreshLog;
         }
 
         /// <summary>

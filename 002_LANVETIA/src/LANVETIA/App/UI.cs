@@ -37,11 +37,11 @@ namespace LANVETIA.App {
             // layout is not re-run needlessly.
             table.SizeChanged += delegate { int width = Math.Max(100, table.ClientSize.Width - table.Padding.Horizontal); foreach (Control c in new Control[]{_friendly, full, note}) { if (c is RadioButton) { c.Width = width; c.Height = TextRenderer.MeasureText(c.Text, c.Font, new Size(Math.Max(1, width - 40), 0), TextFormatFlags.WordBreak).Height + 16; } else if (c.MaximumSize.Width != width) c.MaximumSize = new Size(width, 0); } };
             // Right-to-left flow puts the first control added at the far right.
-            FlowLayoutPanel b = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Margin = Padding.Empty };
+            FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Margin = Padding.Empty };
             Button apply = new Button { Text = Locales.Translate("settings_apply"), AutoSize = true, MinimumSize = new Size(95, 30), Padding = new Padding(12, 6, 12, 6), DialogResult = DialogResult.OK };
             Button cancel = new Button { Text = Locales.Translate("settings_cancel"), AutoSize = true, MinimumSize = new Size(95, 30), Padding = new Padding(12, 6, 12, 6), DialogResult = DialogResult.Cancel };
             // Cancel is added first so it sits rightmost, with Apply to its left.
-            b.Controls.Add(cancel); b.Controls.Add(apply); table.Controls.Add(b, 0, 3);
+            actions.Controls.Add(cancel); actions.Controls.Add(apply); table.Controls.Add(actions, 0, 3);
             // Enter triggers Apply and Esc triggers Cancel. Their DialogResult values close the
             // dialog.
             Controls.Add(table); AcceptButton = apply; CancelButton = cancel; DarkTheme.Apply(this);
