@@ -51,7 +51,7 @@ namespace Cli
   }
   else if(!int.TryParse(requested,out id))return -1;
   // Out-of-range indices and a refused selection both return -1, which Run turns into exit code 3.
-  if(id<0||id>=count||Engine.lanvetia_select_device(id)!=0)return -1;
+  if(id<0||id>=count||Engine.lanvetia_select_device(id)!=Engine.Ok)return -1;
   return id;
  }
  internal static int Run(string[] args)
@@ -127,11 +127,11 @@ namespace Cli
     var pins=new System.Collections.Generic.List<GCHandle>();
     // Paths stay pinned until lanvetia_job_set_stack returns, and are freed even if it fails.
     try{foreach(var f in files)pins.Add(GCHandle.Alloc(Engine.Utf8(f),GCHandleType.Pinned));
-    if(Engine.lanvetia_job_set_stack(job,pins.Select(p=>p.AddrOfPinnedObject()).ToArray(),pins.Count)!=0)
+    if(Engine.lanvetia_job_set_stack(job,pins.Select(p=>p.AddrOfPinnedObject()).ToArray(),pins.Count)!=Engine.Ok)
      throw new InvalidOperationException("Cannot set input stack.");}
     finally{foreach(var pin in pins)pin.Free();}
     var o=Engine.RenderOptions.Create();
-    o.Method=algorithm.StartsWith("dmap",StringComparison.Ordinal)?1:0;
+    o.Method=algorithm.StartsWith("dmap",StringComparison.Ordinal)?Engine.MethodDmap2:Engine.MethodPmax3;
     o.UseGpu=selected>0?1:0;
     o.Reserved[1]=algorithm.EndsWith("-fast",StringComparison.Ordinal)?1:0;
     // Correction defaults on for plain dmap or pmax and is always off for the -fast variants. For
@@ -139,16 +139,16 @@ namespace Cli
     bool diffusionCorrection=(algorithm=="dmap" && (colorOption ?? true)) || (algorithm=="pmax" && (edgeOption ?? true));
     o.Reserved[3]=diffusionCorrection?1:0;
     o.Reserved[2]=-1;o.OutputPath="";
-    if(Engine.lanvetia_job_set_options(job,ref o)!=0)throw new InvalidOperationException("Cannot set rendering options.");
+    if(Engine.lanvetia_job_set_options(job,ref o)!=Engine.Ok)throw new InvalidOperationException("Cannot set rendering options.");
     Engine.ProgressFn progress=delegate(int percent,IntPtr message,IntPtr arg)
     {try{Console.Error.WriteLine(percent+"% "+Engine.PtrToUtf8(message));}catch(IOException){}};
     int status=Engine.lanvetia_job_run(job,progress,IntPtr.Zero,ref cancelled);
     // Keeps the callback delegate reachable until the native run has finished calling it.
     GC.KeepAlive(progress);
-    if(status==-4||cancelled!=0){Console.Error.WriteLine("Cancelled.");return 130;}
+    if(status==Engine.ErrCancelled||cancelled!=0){Console.Error.WriteLine("Cancelled.");return 130;}
     Engine.JobResultInfo info;
     Engine.lanvetia_job_get_result_info(job,out info);
-    if(status!=0)throw new InvalidOperationException("Render failed ("+status+"): "+info.Error);
+    if(status!=Engine.Ok)throw new InvalidOperationException("Render failed ("+status+"): "+info.Error);
     using(var bitmap=NativeImage.FromJob(job))bitmap.Save(temp);
     if(cancelled!=0)return 130;
     // The output may have appeared after the earlier existence check. Without --overwrite it is

@@ -47,7 +47,7 @@ namespace Cli
         {
             // Only mode 1 gives Dmap. Every other value gives Pmax. The invariant culture keeps
             // the timestamp in Gregorian form with ASCII digits, down to seconds.
-            return (fast ? "WS_F_" : "WS_") + (mode == 1 ? "Dmap_" : "Pmax_")
+            return (fast ? "WS_F_" : "WS_") + (mode == LANVETIA.App.Engine.MethodDmap2 ? "Dmap_" : "Pmax_")
                 + time.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture);
         }
         // フォーマット既定拡張子付きでファイル名を決定し、同名があれば "name_2.ext" に連番

@@ -91,7 +91,7 @@ namespace App.Appearance
             }else if(!Int32.TryParse(requested,out index))return -1;
             // This check also covers numeric indices and the "auto" choice. The engine must accept
             // the selection before the index is used.
-            if(index<0||index>=count||Engine.lanvetia_select_device(index)!=0)return -1;
+            if(index<0||index>=count||Engine.lanvetia_select_device(index)!=Engine.Ok)return -1;
             return index;
         }
         internal static int RunCommand(string[] args)
@@ -156,14 +156,14 @@ namespace App.Appearance
                     // Each UTF-8 path buffer is pinned so its address stays fixed while the engine
                     // reads the array. The handles are freed once the stack is set.
                     try{foreach(var path in files)pins.Add(GCHandle.Alloc(Engine.Utf8(path),GCHandleType.Pinned));
-                        if(Engine.lanvetia_job_set_stack(job,pins.Select(p=>p.AddrOfPinnedObject()).ToArray(),pins.Count)!=0)throw new InvalidOperationException("Cannot set input stack.");
+                        if(Engine.lanvetia_job_set_stack(job,pins.Select(p=>p.AddrOfPinnedObject()).ToArray(),pins.Count)!=Engine.Ok)throw new InvalidOperationException("Cannot set input stack.");
                     }finally{foreach(var p in pins)p.Free();}
                     Engine.RenderOptions render=Engine.RenderOptions.Create();
                     // The -fast suffix maps to Reserved[1] and the dmap prefix maps to Method.
                     // Device 0 is the one run without the GPU flag. OutputPath stays empty because
                     // the image is saved from the job afterwards.
-                    render.Method=method.StartsWith("dmap",StringComparison.Ordinal)?1:0;render.UseGpu=device!=0?1:0;render.Reserved[1]=method.EndsWith("-fast",StringComparison.Ordinal)?1:0;render.Reserved[2]=-1;render.OutputPath="";
-                    if(Engine.lanvetia_job_set_options(job,ref render)!=0)throw new InvalidOperationException("Cannot set rendering options.");
+                    render.Method=method.StartsWith("dmap",StringComparison.Ordinal)?Engine.MethodDmap2:Engine.MethodPmax3;render.UseGpu=device!=0?1:0;render.Reserved[1]=method.EndsWith("-fast",StringComparison.Ordinal)?1:0;render.Reserved[2]=-1;render.OutputPath="";
+                    if(Engine.lanvetia_job_set_options(job,ref render)!=Engine.Ok)throw new InvalidOperationException("Cannot set rendering options.");
                     Engine.ProgressFn progress=(p,msg,ud)=>{try{Console.Error.WriteLine(p+"% "+Engine.PtrToUtf8(msg));}catch(IOException){}};
                     // The engine reads the cancelled flag by reference while it runs, so Ctrl+C
                     // takes effect mid-render. KeepAlive stops the progress delegate from being
@@ -172,9 +172,9 @@ namespace App.Appearance
                     // A return code of -4 or a set flag both mean cancelled; this is checked
                     // before reading the result so that a cancelled run exits with 130, not as a
                     // render failure.
-                    if(code==-4||cancelled!=0){Console.Error.WriteLine("Cancelled.");return 130;}
+                    if(code==Engine.ErrCancelled||cancelled!=0){Console.Error.WriteLine("Cancelled.");return 130;}
                     Engine.JobResultInfo result;Engine.lanvetia_job_get_result_info(job,out result);
-                    if(code!=0)throw new InvalidOperationException("Render failed ("+code+"): "+result.Error);
+                    if(code!=Engine.Ok)throw new InvalidOperationException("Render failed ("+code+"): "+result.Error);
                     using(var image=NativeImage.FromJob(job))image.Save(temp);
                     if(cancelled!=0)return 130;
                     // The image is rendered to a temporary file first, so an existing output is

@@ -317,7 +317,7 @@ namespace LANVETIA.App {
         /// constructor default is kept: ProcessorCount minus 2, clamped to 1..16.
         /// </summary>
         private void ApplyDeviceThreadDefault() {
-            if (Engine.lanvetia_device_kind() != 1) {
+            if (Engine.lanvetia_device_kind() != Engine.DeviceCuda) {
                 _threadCount = Math.Max(1, Environment.ProcessorCount);
             }
         }
@@ -1172,7 +1172,7 @@ namespace LANVETIA.App {
                         return null;
                     }
                     int rc = Engine.lanvetia_decode_preview(Engine.Utf8(path), 1600, out IntPtr buffer, out int width, out int height);
-                    if (rc != 0) {
+                    if (rc != Engine.Ok) {
                         return null;
                     }
                     try {
@@ -1235,10 +1235,10 @@ namespace LANVETIA.App {
         private string GpuStatusText() {
             byte[] name = new byte[160];
             switch (Engine.lanvetia_device_kind()) {
-            case 1:
+            case Engine.DeviceCuda:
                 Engine.lanvetia_device_name(name, name.Length);
                 return Locales.TranslateFormat("status_gpu_fmt", "CUDA: " + Engine.GetString(name));
-            case 2:
+            case Engine.DeviceOpencl:
                 Engine.lanvetia_device_name(name, name.Length);
                 return Locales.TranslateFormat("status_gpu_fmt", "OpenCL: " + Engine.GetString(name));
             default:
@@ -1260,7 +1260,7 @@ namespace LANVETIA.App {
                 if (dlg.ShowDialog(this) == DialogResult.OK) {
                     // A non-zero return means the engine refused the switch. The preference and
                     // the GPU checkbox stay unchanged.
-                    if (Engine.lanvetia_select_device(cb.SelectedIndex) != 0) { MessageBox.Show(this, Locales.Translate("msg_device_busy")); return; }
+                    if (Engine.lanvetia_select_device(cb.SelectedIndex) != Engine.Ok) { MessageBox.Show(this, Locales.Translate("msg_device_busy")); return; }
                     // Index 0 is treated as the CPU entry.
                     _cbGpu.Checked = cb.SelectedIndex != 0;
                     ApplyDeviceThreadDefault();
@@ -1566,7 +1566,7 @@ namespace LANVETIA.App {
             }
             Engine.RenderOptions opts = Engine.RenderOptions.Create();
             opts.Reserved[0] = 1;
-            opts.Method = rbP.Checked ? 0 : 1;
+            opts.Method = rbP.Checked ? Engine.MethodPmax3 : Engine.MethodDmap2;
             opts.Reserved[1] = cbFast.Checked ? 1 : 0;
             opts.Reserved[2] = _autoCropCheck.Checked ? 1 : -1;
             opts.UseGpu = _cbGpu.Checked ? 1 : 0;
@@ -1610,14 +1610,14 @@ namespace LANVETIA.App {
                         pins[i] = GCHandle.Alloc(bytes, GCHandleType.Pinned);
                         ptrs[i] = pins[i].AddrOfPinnedObject();
                     }
-                    if (Engine.lanvetia_job_set_stack(job, ptrs, ptrs.Length) != 0) throw new Exception("set_stack failed");
+                    if (Engine.lanvetia_job_set_stack(job, ptrs, ptrs.Length) != Engine.Ok) throw new Exception("set_stack failed");
                     var groupOptions = template;
                     Engine.lanvetia_job_set_options(job, ref groupOptions);
                     int rc = Engine.lanvetia_job_run(job, tick, IntPtr.Zero, ref cancelFlag);
-                    if (rc == 0) {
+                    if (rc == Engine.Ok) {
                         using (var native = NativeImage.FromJob(job)) OutputFiles.Save(native, BatchOutputPath(outputFolder, prefix, gi + 1, ext));
                         ++result.Ok;
-                    } else if (rc != -4) {
+                    } else if (rc != Engine.ErrCancelled) {
                         Engine.lanvetia_job_get_result_info(job, out Engine.JobResultInfo info);
                         result.Failures.Add(Locales.TranslateFormat("batch_failed_item", gi + 1, info.Error ?? ("rc=" + rc)));
                     }
@@ -1761,10 +1761,10 @@ namespace LANVETIA.App {
             // count passed to the engine is length / 3.
             float[] manualDust = _sensorCheck.Checked ? _sourceView.ManualDustSnapshot() : new float[0];
             var renderClock = Stopwatch.StartNew();
-            bool combinedCudaAlignment = Engine.lanvetia_device_kind() == 1
+            bool combinedCudaAlignment = Engine.lanvetia_device_kind() == Engine.DeviceCuda
                 && _fastCheck.Checked && _rbPmax.Checked;
             opts.Reserved[0] = 1;
-            opts.Method = _rbPmax.Checked ? 0 : 1;
+            opts.Method = _rbPmax.Checked ? Engine.MethodPmax3 : Engine.MethodDmap2;
             opts.Reserved[1] = _fastCheck.Checked ? 1 : 0;
             opts.Reserved[2] = _autoCropCheck.Checked ? 1 : -1;
             opts.UseGpu = _cbGpu.Checked ? 1 : 0;
@@ -1808,9 +1808,9 @@ namespace LANVETIA.App {
                     // The pins are freed right after set_stack here, unlike the batch path, which
                     // keeps them until the job is freed.
                     for (int i = 0; i < pins.Length; i++) pins[i].Free();
-                    if (stackResult != 0) throw new Exception("set_stack failed");
+                    if (stackResult != Engine.Ok) throw new Exception("set_stack failed");
                     Engine.lanvetia_job_set_options(job, ref opts);
-                    if (Engine.lanvetia_job_set_manual_dust(job, manualDust, manualDust.Length / 3) != 0) {
+                    if (Engine.lanvetia_job_set_manual_dust(job, manualDust, manualDust.Length / 3) != Engine.Ok) {
                         throw new Exception(Locales.Translate("manual_dust_invalid"));
                     }
 
@@ -1822,7 +1822,7 @@ namespace LANVETIA.App {
                     bool registrationReused = Engine.lanvetia_job_registration_cache_hit(job) == 1;
                     int[] r = new int[4]; Engine.lanvetia_job_get_output_rect(job, r);
                     float[] sensorMarks = null;
-                    if (rc == 0 && opts.SensorDustEnabled != 0) {
+                    if (rc == Engine.Ok && opts.SensorDustEnabled != 0) {
                         int spotCount = Engine.lanvetia_job_get_sensor_marks(job, null, 0);
                         if (spotCount < 0) throw new Exception("Cannot read sensor detection results");
                         // Five floats per detected spot. The first call with null returns only the
@@ -1838,7 +1838,7 @@ namespace LANVETIA.App {
                     Bitmap result = null;
                     NativeImage original = null;
                     // No result is built once closing has begun. OnFormClosed releases the images.
-                    if (rc == 0 && !_closing) {
+                    if (rc == Engine.Ok && !_closing) {
                         original = NativeImage.FromJob(job);
                         try { result = original.Preview(); } catch { original.Dispose(); throw; }
                     }
@@ -1863,7 +1863,7 @@ namespace LANVETIA.App {
                                 if (original != null) original.Dispose();
                                 return;
                             }
-                            if (rc == 0 && result != null) {
+                            if (rc == Engine.Ok && result != null) {
                                 // Marks are applied only if detection is still on and the stack
                                 // has not changed since the render started.
                                 if (opts.SensorDustEnabled != 0 && _sensorCheck.Checked && sourceVersion == _sourceStackVersion) {
@@ -1913,7 +1913,7 @@ namespace LANVETIA.App {
                                 SetStatus(() => "");
                                 // rc -4 is the cancel code and produces a status line, not an
                                 // error box.
-                                if (rc != -4) {
+                                if (rc != Engine.ErrCancelled) {
                                     MessageBox.Show(this, errorText, Locales.Translate("msg_error"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                 }
                                 else {

@@ -322,7 +322,7 @@ namespace LANVETIA.App
         /// </summary>
         private void ApplyDeviceThreadDefault()
         {
-            if (Engine.lanvetia_device_kind() != 1)
+            if (Engine.lanvetia_device_kind() != Engine.DeviceCuda)
             {
                 _threadCount = Math.Max(1, Environment.ProcessorCount);
             }
@@ -995,7 +995,7 @@ namespace LANVETIA.App
                     if (_closing || version != Volatile.Read(ref _sourcePreviewVersion)) return null;
                     IntPtr buffer;
                     int w, h;
-                    if (Engine.lanvetia_decode_preview(Engine.Utf8(path), 1600, out buffer, out w, out h) != 0) return null;
+                    if (Engine.lanvetia_decode_preview(Engine.Utf8(path), 1600, out buffer, out w, out h) != Engine.Ok) return null;
                     // The native buffer is freed in finally even if the bitmap build throws. No
                     // bitmap is built once closing has begun.
                     try { return _closing ? null : BuildBitmap(buffer, w, h); }
@@ -1051,8 +1051,8 @@ namespace LANVETIA.App
             byte[] name = new byte[160];
             switch (Engine.lanvetia_device_kind())
             {
-                case 1: Engine.lanvetia_device_name(name, name.Length); return Locales.FormatTranslated("status_gpu_fmt", "CUDA: " + Engine.GetString(name));
-                case 2: Engine.lanvetia_device_name(name, name.Length); return Locales.FormatTranslated("status_gpu_fmt", "OpenCL: " + Engine.GetString(name));
+                case Engine.DeviceCuda: Engine.lanvetia_device_name(name, name.Length); return Locales.FormatTranslated("status_gpu_fmt", "CUDA: " + Engine.GetString(name));
+                case Engine.DeviceOpencl: Engine.lanvetia_device_name(name, name.Length); return Locales.FormatTranslated("status_gpu_fmt", "OpenCL: " + Engine.GetString(name));
                 default: return Locales.FormatTranslated("status_gpu_fmt", "CPU");
             }
         }
@@ -1078,7 +1078,7 @@ namespace LANVETIA.App
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
                     // A nonzero result leaves the device, thread count and preference unchanged.
-                    if (Engine.lanvetia_select_device(combo.SelectedIndex) != 0) { MessageBox.Show(this, Locales.Translate("msg_device_busy")); return; }
+                    if (Engine.lanvetia_select_device(combo.SelectedIndex) != Engine.Ok) { MessageBox.Show(this, Locales.Translate("msg_device_busy")); return; }
                     // Entry 0 turns the GPU flag off; any other entry turns it on.
                     _cbGpu.Checked = (combo.SelectedIndex != 0);
                     ApplyDeviceThreadDefault();
@@ -1154,7 +1154,7 @@ namespace LANVETIA.App
         /// </summary>
         private void SetQualityOptions(ref Engine.RenderOptions opts)
         {
-            bool chroma = opts.Method == 1 ? _preferences.UseChroma : _preferences.EdgeProfiles;
+            bool chroma = opts.Method == Engine.MethodDmap2 ? _preferences.UseChroma : _preferences.EdgeProfiles;
             opts.Reserved[3] = ((opts.Reserved[1] == 0) && chroma) ? 1 : 0;
         }
         private void SetInterfaceTheme(bool light)
@@ -1418,7 +1418,7 @@ namespace LANVETIA.App
 
                 var opts = Engine.RenderOptions.Create();
                 opts.Reserved[0] = 1;
-                opts.Method = pmaxRb.Checked ? 0 : 1;
+                opts.Method = pmaxRb.Checked ? Engine.MethodPmax3 : Engine.MethodDmap2;
                 opts.Reserved[1] = fastCb.Checked ? 1 : 0;
                 SetQualityOptions(ref opts);
                 opts.Reserved[2] = _autoCropCheck.Checked ? 1 : -1;
@@ -1479,19 +1479,19 @@ namespace LANVETIA.App
                         handles[i] = GCHandle.Alloc(bytes, GCHandleType.Pinned);
                         ptrs[i] = handles[i].AddrOfPinnedObject();
                     }
-                    if (Engine.lanvetia_job_set_stack(job, ptrs, ptrs.Length) != 0) throw new Exception("set_stack failed");
+                    if (Engine.lanvetia_job_set_stack(job, ptrs, ptrs.Length) != Engine.Ok) throw new Exception("set_stack failed");
                     // Each group gets its own copy of the options, because lanvetia_job_set_options
                     // takes them by ref.
                     var o = template;
                     Engine.lanvetia_job_set_options(job, ref o);
                     int rc = Engine.lanvetia_job_run(job, tick, IntPtr.Zero, ref cancelFlag);
-                    if (rc == 0)
+                    if (rc == Engine.Ok)
                     {
                         using (var image = NativeImage.FromJob(job))
                             ResultFiles.Save(image, BatchOutputPath(outputFolder, prefix, g + 1, ext));
                         result.Ok++;
                     }
-                    else if (rc != -4)
+                    else if (rc != Engine.ErrCancelled)
                     {
                         Engine.JobResultInfo info;
                         Engine.lanvetia_job_get_result_info(job, out info);
@@ -1629,9 +1629,9 @@ namespace LANVETIA.App
             float[] manualDust = _sensorCheck.Checked ? _sourceView.ManualDustSnapshot() : new float[0];
             var renderClock = Stopwatch.StartNew();
             // This only selects which timing label the final status uses.
-            bool combinedCudaAlignment = (Engine.lanvetia_device_kind() == 1) && _fastCheck.Checked && _rbPmax.Checked;
+            bool combinedCudaAlignment = (Engine.lanvetia_device_kind() == Engine.DeviceCuda) && _fastCheck.Checked && _rbPmax.Checked;
             opts.Reserved[0] = 1;
-            opts.Method = _rbPmax.Checked ? 0 : 1;
+            opts.Method = _rbPmax.Checked ? Engine.MethodPmax3 : Engine.MethodDmap2;
             opts.Reserved[1] = _fastCheck.Checked ? 1 : 0;
             SetQualityOptions(ref opts);
             opts.Reserved[2] = _autoCropCheck.Checked ? 1 : -1;
@@ -1681,9 +1681,9 @@ namespace LANVETIA.App
                     int stackResult = Engine.lanvetia_job_set_stack(job, arr, arr.Length);
                     // The path pins are released as soon as lanvetia_job_set_stack has returned.
                     foreach (var handle in handles) handle.Free();
-                    if (stackResult != 0) throw new Exception("set_stack failed");
+                    if (stackResult != Engine.Ok) throw new Exception("set_stack failed");
                     Engine.lanvetia_job_set_options(job, ref opts);
-                    if (Engine.lanvetia_job_set_manual_dust(job, manualDust, manualDust.Length / 3) != 0)
+                    if (Engine.lanvetia_job_set_manual_dust(job, manualDust, manualDust.Length / 3) != Engine.Ok)
                         throw new Exception(Locales.Translate("manual_dust_invalid"));
                     int rc = Engine.lanvetia_job_run(job, cb, IntPtr.Zero, ref _cancelFlag);
                     Engine.JobResultInfo info;
@@ -1694,7 +1694,7 @@ namespace LANVETIA.App
                     var rect = new int[4];
                     Engine.lanvetia_job_get_output_rect(job, rect);
                     float[] sensorMarks = null;
-                    if (rc == 0 && opts.SensorDustEnabled != 0)
+                    if (rc == Engine.Ok && opts.SensorDustEnabled != 0)
                     {
                         // The first call, with a null buffer, returns the mark count. The buffer
                         // then holds five floats per mark, and checked() turns an oversized count
@@ -1709,7 +1709,7 @@ namespace LANVETIA.App
                     Bitmap bitmap = null; string savedPath = null, saveError = null;
                     NativeImage originalResult = null;
                     ResultAlignment resultAlignment = null;
-                    if (rc == 0 && !_closing)
+                    if (rc == Engine.Ok && !_closing)
                     {
                         // A result object is built only on success and only while not closing. If
                         // the preview fails, the native image is disposed before the rethrow.
@@ -1739,7 +1739,7 @@ namespace LANVETIA.App
                         // If the window is closing when the UI lambda runs, the new result is
                         // dropped instead of displayed.
                         if (_closing) { if (bitmap != null) bitmap.Dispose(); if (originalResult != null) originalResult.Dispose(); return; }
-                        if (rc == 0 && bitmap != null)
+                        if (rc == Engine.Ok && bitmap != null)
                         {
                             // Sensor marks are applied only if detection is still on and the stack
                             // is still the one that was rendered.
@@ -1787,7 +1787,7 @@ namespace LANVETIA.App
                             SetStatus(() => "");
                             // An rc of -4 is treated as cancellation: no error box, only the
                             // cancelled status.
-                            if (rc != -4) MessageBox.Show(this, errorText, Locales.Translate("msg_error"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                            if (rc != Engine.ErrCancelled) MessageBox.Show(this, errorText, Locales.Translate("msg_error"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             else SetStatus(() => Locales.Translate("msg_cancelled"));
                         }
                     })); }

@@ -73,7 +73,7 @@ namespace LANVETIA.App
         private static NativeImage Check(int code, IntPtr image)
         {
             // A nonzero code and a null image both throw, with the code added to the message.
-            if (code != 0 || image == IntPtr.Zero)
+            if (code != Engine.Ok || image == IntPtr.Zero)
                 throw new IOException(Locales.Translate("image_operation_failed") + " (" + code + ")");
             return new NativeImage(image);
         }
@@ -105,7 +105,7 @@ namespace LANVETIA.App
         {
             IntPtr ptr; int width,height;
             int r=Engine.lanvetia_image_preview(this,out ptr,out width,out height);
-            if(r!=0) throw new IOException(Locales.Translate("image_operation_failed") + " (" + r + ")");
+            if(r!=Engine.Ok) throw new IOException(Locales.Translate("image_operation_failed") + " (" + r + ")");
             // The buffer is freed even if BuildBitmap throws, so the returned bitmap must not
             // point into it.
             try { return MainWindow.BuildBitmap(ptr,width,height); }
@@ -114,7 +114,7 @@ namespace LANVETIA.App
         public void Save(string path)
         {
             int r = Engine.lanvetia_image_save(this, Engine.Utf8(path));
-            if (r != 0) throw new IOException(Locales.Translate("image_operation_failed") + " (" + r + ")");
+            if (r != Engine.Ok) throw new IOException(Locales.Translate("image_operation_failed") + " (" + r + ")");
         }
     }
 }
