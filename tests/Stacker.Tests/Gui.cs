@@ -26,8 +26,7 @@ internal static class Gui
         Type type = target as Type ?? target.GetType();
         MethodInfo info = type.GetMethod(method, Any);
         Assert.True(info != null, type.Name + "." + method + " not found");
-        object result = info.Invoke(target is Type ? null : target, args);
-        return result;
+        return info.Invoke(target is Type ? null : target, args);
     }
     public static T Field<T>(object target, string name)
     {

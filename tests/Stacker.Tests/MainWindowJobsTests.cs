@@ -26,7 +26,7 @@ public class MainWindowJobsTests : IDisposable
     private ListBox Sources { get { return F<ListBox>("_fileList"); } }
     private ListBox Outputs { get { return F<ListBox>("_outputList"); } }
     private string Status { get { return F<ToolStripStatusLabel>("_statusText").Text; } }
-    private bool Key(Keys keys) { var message = new Message(); return (bool)Gui.Call(w, "ProcessCmdKey", message, keys); }
+    private bool Key(Keys keys) { return (bool)Gui.Call(w, "ProcessCmdKey", new Message(), keys); }
     private ToolStripItem Menu(string key)
     {
         return w.MainMenuStrip.Items.Cast<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.Cast<ToolStripItem>()).First(i => i.Text == Locales.Translate(key));

@@ -86,7 +86,7 @@ public class SettingsTests : IDisposable
             {
                 Gui.Field<TextBox>(f, "_path").Text = cache;
                 free = Gui.Field<Label>(f, "_free").Text;
-                ((Button)f.AcceptButton).PerformClick();
+                f.AcceptButton.PerformClick();
             });
             Gui.Call(window, "ShowCacheSettings");
             Item(window, "quality_chroma").PerformClick();

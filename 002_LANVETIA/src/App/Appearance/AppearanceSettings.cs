@@ -55,9 +55,9 @@ DirectoryNotFoundException(LANVETIA.App.Locales.Translate("cache_unavailable"));
 // Creating and writing a uniquely named file proves the folder is writable; CreateNew avoids
 // reusing a leftover probe and DeleteOnClose removes it on dispose. Failure surfaces as the thrown
 // exception.
-string directory=fullPath;string prefix=".lanvetia-write-test-";System.Guid id=
+string prefix=".lanvetia-write-test-";System.Guid id=
 System.Guid.NewGuid();using(FileStream probe=new FileStream(Path.Combine(
-directory,prefix+id.ToString("N")),FileMode.CreateNew,FileAccess.Write,
+fullPath,prefix+id.ToString("N")),FileMode.CreateNew,FileAccess.Write,
 FileShare.None,1,FileOptions.DeleteOnClose)){probe.WriteByte(0);}return
 fullPath;}[DllImport("kernel32.dll",
 SetLastError=true,CharSet=CharSet.Unicode)]private static extern bool

@@ -322,10 +322,9 @@ namespace LANVETIA.App
             string v;
             // Every value except exactly "en", case included, falls back to the Chinese table. An
             // unrecognised Lang therefore shows Chinese.
-            var d = (Lang=="en")? En : Zh;
             // An unknown key returns the key itself rather than null or an exception. A missing
             // entry shows up on screen as its key, and callers never receive null.
-            return d.TryGetValue(key, out v)? v : key;
+            return ((Lang=="en")? En : Zh).TryGetValue(key, out v)? v : key;
         }
 
         /// <summary>

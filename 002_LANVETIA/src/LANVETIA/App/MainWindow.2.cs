@@ -223,9 +223,9 @@ namespace LANVETIA.App {
                     Math.Min((int)(1000 * scale), wa.Width),
                     Math.Min((int)(640 * scale), wa.Height));
                 foreach (var row in _absoluteRows) {
-                    // The (float)(int) cast truncates to whole pixels first, so absolute rows get
+                    // The (int) cast truncates to whole pixels, so absolute rows get
                     // the same rounding as the controls below.
-                    row.Key.Height = (float)(int)(row.Value * scale);
+                    row.Key.Height = (int)(row.Value * scale);
                 }
                 foreach (var control in _fixedHeights) {
                     control.Key.Height = (int)(control.Value * scale);
@@ -1473,9 +1473,8 @@ namespace LANVETIA.App {
 
         private void ShowThreadSettings() {
             using var dialog = new ThreadSettingsDialog(_threadCount);
-            var counter = dialog.Count;
             if (dialog.ShowDialog(this) == DialogResult.OK) {
-                _threadCount = (int)counter.Value;
+                _threadCount = (int)dialog.Count.Value;
             }
         }
 

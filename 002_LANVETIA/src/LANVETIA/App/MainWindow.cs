@@ -492,8 +492,7 @@ namespace LANVETIA.App
             // squeezing rows.
             rightScroll.ClientSizeChanged += (s, e) =>
             {
-                float scale = _currentDpiScale;
-                rightContent.Height = Math.Max((int)(640 * scale), rightScroll.ClientSize.Height);
+                rightContent.Height = Math.Max((int)(640 * _currentDpiScale), rightScroll.ClientSize.Height);
             };
             var statusBar = new StatusStrip { BackColor = DarkTheme.PanelBg, ForeColor = DarkTheme.Text, SizingGrip = false, ShowItemToolTips = true };
             _statusText = new ToolStripStatusLabel(Locales.Translate("msg_no_stack")) { Spring = true, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, ForeColor = DarkTheme.Text };
@@ -1331,8 +1330,7 @@ namespace LANVETIA.App
         {
             using (var dialog = new ThreadSettingsDialog(_threadCount))
             {
-                NumericUpDown count = dialog.Count;
-                if (dialog.ShowDialog(this) == DialogResult.OK) _threadCount = (int)count.Value;
+                if (dialog.ShowDialog(this) == DialogResult.OK) _threadCount = (int)dialog.Count.Value;
             }
         }
 

@@ -74,7 +74,7 @@ namespace LANVETIA.App
             {
                 Directory.CreateDirectory(directory);
                 using (FileStream s = new FileStream(p, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose))
-                    s.WriteByte((byte)1);
+                    s.WriteByte(1);
                 return true;
             }
             catch (IOException) { return false; }
