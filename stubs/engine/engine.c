@@ -1,5 +1,5 @@
 /* Plain stand-in for the native stacking engine LANVETIA.Engine.dll, written from what the program's
- * C# callers expect of it (Engine.cs, NativeEngine.cs, RetouchSession.cs, Auto.cs). It computes every
+ * C# callers expect of it (Engine.cs, NativeImage.cs, RetouchSession.cs, AutoRetouchSession.cs). It computes every
  * result from the input images: focus stacking by per-pixel sharpness (PMax/DMap), sensor dust and hot
  * pixel correction, image decoding and saving (stb_image, libtiff), affine warps, clone retouching and
  * automatic retouch detection. There is one device, the CPU, and no registration of frames.

@@ -1,5 +1,5 @@
 /* Plain stand-in for the native stacking engine LANVETIA.Engine.dll: shared types and helpers.
- * The struct layouts are the ones the C# side marshals (see Engine.cs, Auto.cs). */
+ * The struct layouts are the ones the C# side marshals (see Engine.cs, AutoRetouchSession.cs). */
 #ifndef LV_ENGINE_H
 #define LV_ENGINE_H
 
