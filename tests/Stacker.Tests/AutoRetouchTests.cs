@@ -8,7 +8,7 @@ using System.Windows.Forms;
 using LANVETIA.App;
 using Xunit;
 
-// Job 7, the auto-retouch window, through its buttons and views as a user drives them, on a target
+// The auto-retouch window, through its buttons and views as a user drives them, on a target
 // whose patches A and B are blurred (flat) and two sources, each sharp only around one patch.
 public class AutoRetouchTests : IDisposable
 {

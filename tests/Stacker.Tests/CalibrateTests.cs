@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using LANVETIA.App;
 using Xunit;
 
-// Job 5's Calibrate button: ScaleBarApp starts from the app folder on the selected result, in the
+// The Calibrate button: ScaleBarApp starts from the app folder on the selected result, in the
 // stacker's language.
 public class CalibrateTests
 {

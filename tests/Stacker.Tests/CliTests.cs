@@ -5,7 +5,7 @@ using System.IO;
 using LANVETIA.App;
 using Xunit;
 
-// Jobs 13-15: the stacker's command line, run as its users run it (the exe with arguments, under
+// The stacker's command line, run as its users run it (the exe with arguments, under
 // Mono), against the engine stand-in beside it.
 public class CliTests : IDisposable
 {

@@ -9,7 +9,7 @@ using Xunit;
 
 // Drives the stacker's windows in the test process: opens them, reaches their private handlers by
 // name, and pumps the message loop until the awaited work has landed. Windows are disposed, never
-// closed: MainWindow ends the process once it is closed (job 12 runs it in its own process).
+// closed: MainWindow ends the process once it is closed (MainWindowRulesTests runs it in its own process).
 internal static class Gui
 {
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;

@@ -7,7 +7,7 @@ using System.Threading;
 using LANVETIA.App;
 using Xunit;
 
-// Job 9, RAW conversion, through RawTherapeeConverter as RawConversionDialog calls it, with the real rawtherapee-cli.
+// RAW conversion, through RawTherapeeConverter as RawConversionDialog calls it, with the real rawtherapee-cli.
 public class RawConversionTests : IDisposable
 {
     private readonly string root = Path.Combine(Path.GetTempPath(), "raw-conversion-" + Guid.NewGuid().ToString("N"));

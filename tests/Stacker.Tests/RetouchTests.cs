@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using LANVETIA.App;
 using Xunit;
 
-// Job 6, manual retouch in the main window, through the handlers its mouse, keys and buttons call,
+// Manual retouch in the main window, through the handlers its mouse, keys and buttons call,
 // on the frames of CliTests.MakeFrames (frame k sharp in band k, grey 125 elsewhere).
 public class RetouchTests : IDisposable
 {

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using LANVETIA.App;
 using Xunit;
 
-// Jobs 1, 10 and 11: the startup notice, the Settings menu and the Help menu, through the main
+// The startup notice, the Settings menu and the Help menu, through the main
 // window's own handlers. The settings, device and rotation files are put back afterwards.
 public class SettingsTests : IDisposable
 {

@@ -13,13 +13,13 @@ using Cli;
 using LANVETIA.App;
 using Xunit;
 
-// Jobs 2-5, 8 and 12 in the main window, driven through its own menu items, buttons, keys and
-// handlers on frames made here; then the rules those jobs rest on.
-public class MainWindowJobsTests : IDisposable
+// The main window: loading, rendering, dust marks, the output list, batch runs and closing, driven
+// through its own menu items, buttons, keys and handlers on frames made here; then the rules it rests on.
+public class MainWindowTests : IDisposable
 {
     private readonly string root = Path.Combine(Path.GetTempPath(), "main-" + Guid.NewGuid().ToString("N"));
     private readonly MainWindow w;
-    public MainWindowJobsTests() { Directory.CreateDirectory(root); w = Gui.OpenMain(); }
+    public MainWindowTests() { Directory.CreateDirectory(root); w = Gui.OpenMain(); }
     public void Dispose() { w.Dispose(); Application.DoEvents(); Directory.Delete(root, true); }
 
     private T F<T>(string name) { return Gui.Field<T>(w, name); }
@@ -279,7 +279,7 @@ public class MainWindowJobsTests : IDisposable
 
 }
 
-// Job 12 in its own process (closing the window ends it), and the rules the jobs rest on.
+// The exe in its own process (closing the window ends it), and the rules the main window rests on.
 public class MainWindowRulesTests : IDisposable
 {
     private readonly string root = Path.Combine(Path.GetTempPath(), "rules-" + Guid.NewGuid().ToString("N"));
