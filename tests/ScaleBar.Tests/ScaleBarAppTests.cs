@@ -62,6 +62,13 @@ public sealed class ScaleBarAppTests : IDisposable
         var data = new DataObject(DataFormats.FileDrop, new[] { "notes.txt", MakeImage(300, 200) });
         Call(form, "OnImageDragDrop", form, new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
         Assert.Equal(new Size(300, 200), Field<Bitmap>(form, "_image").Size);
+
+        // A text file named .png is refused with a box, and the open image stays.
+        var broken = Path.Combine(_dir, "broken.png");
+        File.WriteAllText(broken, "not an image");
+        Answer(f => ClickButton(f, "OK"));
+        Call(form, "OnImageDragDrop", form, new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { broken }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+        Assert.Equal(new Size(300, 200), Field<Bitmap>(form, "_image").Size);
     }
 
     // A DPI change closes the window and Program reopens it with the same state.

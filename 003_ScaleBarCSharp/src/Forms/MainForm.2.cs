@@ -950,7 +950,7 @@ public sealed class MainForm : Form
             // read, the current image and its annotations stay untouched. It is read from the
             // file's bytes, because a Bitmap built from a path keeps that file open for as long as
             // the bitmap exists.
-            var bmp = new Bitmap(new MemoryStream(File.ReadAllBytes(path)));
+            var bmp = (Bitmap)Image.FromStream(new MemoryStream(File.ReadAllBytes(path)));
             // Without an image the preview holds the placeholder, which goes instead.
             (_image ?? _preview.Image)?.Dispose();
             _image = bmp;

@@ -891,7 +891,7 @@ public sealed class MainForm : Form
     {
         try
         {
-            var bmp = new Bitmap(new MemoryStream(File.ReadAllBytes(path)));
+            var bmp = (Bitmap)Image.FromStream(new MemoryStream(File.ReadAllBytes(path)));
             // Without an image the preview holds the placeholder, which goes instead.
             (_image ?? _preview.Image)?.Dispose();
             _image = bmp;
